@@ -386,7 +386,7 @@ namespace VelroZa
         }
         // 状态开关： RefreshContent
         public bool IsFlagSet_RefreshContent() { return IsStateFlagSet(EnumStateFlag.RefreshContent); }
-        public void SetFlag_RefreshContent(bool bSet) { SetStateFlag(EnumStateFlag.RefreshContent, bSet); }
+        public void SetFlag_RefreshContent(bool bSet = true) { SetStateFlag(EnumStateFlag.RefreshContent, bSet); }
         // 状态开关： StartWithSubfolderList
         public bool IsFlagSet_StartWithSubfolderList() { return IsStateFlagSet(EnumStateFlag.StartWithSubfolderList); }
         public void SetFlag_StartWithSubfolderList(bool bSet) { SetStateFlag(EnumStateFlag.StartWithSubfolderList, bSet); }

@@ -61,7 +61,6 @@ namespace VelroZa
         {
             try
 		    {
-			    m_HTTP_RequestHandler.AllowReadStreamBuffering = true;
                 m_HTTP_RequestHandler.OpenReadCompleted += OnHttpCompleted;
 			    m_HTTP_RequestHandler.OpenReadAsync(new Uri(GetHttpURL(StrQuery)));
 		    }
@@ -437,10 +436,10 @@ namespace VelroZa
                                 }
                                 else if (string.Compare(XML_src.Name, "Type", StringComparison.OrdinalIgnoreCase) == 0)
                                 {
-                                    state &= ~ZenteTroDataItem_FILE.EnumStateFlags.directory;
+                                    state &= ~ZenteTroDataItem_FILE.EnumStateFlags.folder;
                                     if (XML_src.Value == "1")
                                     {
-                                        state |= ZenteTroDataItem_FILE.EnumStateFlags.directory;
+                                        state |= ZenteTroDataItem_FILE.EnumStateFlags.folder;
                                     }
                                 }
                                 else if (string.Compare(XML_src.Name, "Timestamp", StringComparison.OrdinalIgnoreCase) == 0)
@@ -449,7 +448,7 @@ namespace VelroZa
                                     if (long.TryParse(XML_src.Value, out iUnixTime))
                                     {
                                         Timestamp = DateTimeOffset.FromFileTime(UnixTimeToFileTime(iUnixTime));
-                                        state |= ZenteTroDataItem_FILE.EnumStateFlags.timestamp_set;
+                                        state |= ZenteTroDataItem_FILE.EnumStateFlags.valid_last_write_time;
                                     }
                                 }
                             }
@@ -465,7 +464,7 @@ namespace VelroZa
                             };
                             NewItem.SetLastWriteTime(Timestamp);
 
-                            if ((state & ZenteTroDataItem_FILE.EnumStateFlags.directory) != 0)
+                            if ((state & ZenteTroDataItem_FILE.EnumStateFlags.folder) != 0)
                             {
                                 LIST_subfolders.Add(NewItem);
                             }

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using WindowsPhone;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelroZa.Tests
+{
+    // Launches the app in the phone stand-in, as stubs/PhoneHost does, on a fresh isolated storage.
+    public abstract class PhoneTest : IDisposable
+    {
+        protected readonly StringWriter Output = new StringWriter();
+        protected Emulator Phone;
+
+        protected PhoneTest()
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication()) store.Remove();
+            Emulator.Output = Output;
+        }
+
+        protected Emulator Launch() { return Phone = Emulator.Launch(() => new App()); }
+
+        protected string Screen { get { return Phone.Screen(); } }
+
+        // A file or folder (path ending in '/') in the app's isolated storage.
+        protected static void Put(string path, string text = "")
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                string dir = Path.GetDirectoryName(path.TrimEnd('/'));
+                if (!string.IsNullOrEmpty(dir)) store.CreateDirectory(dir);
+                if (path.EndsWith("/")) store.CreateDirectory(path);
+                else using (var w = new StreamWriter(store.CreateFile(path))) w.Write(text);
+            }
+        }
+
+        protected static string Read(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (!store.FileExists(path)) return null;
+                using (var r = new StreamReader(store.OpenFile(path, FileMode.Open))) return r.ReadToEnd();
+            }
+        }
+
+        public void Dispose() { if (Phone != null) Phone.Dispose(); }
+    }
+}
