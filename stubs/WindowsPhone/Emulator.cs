@@ -176,6 +176,8 @@ namespace WindowsPhone
             if (index < 0) return el;
             var items = el as ItemsControl;
             if (items == null) throw new ArgumentException(name + " has no items.");
+            var picker = items as ListPicker;
+            if (picker != null && picker.ListPickerMode == ListPickerMode.Normal) throw new InvalidOperationException(name + " is closed: tap it to open its list.");
             if (index >= items.Containers.Count) throw new ArgumentException(name + " has " + items.Containers.Count + " items.");
             return items.Containers[index];
         }
@@ -372,12 +374,20 @@ namespace WindowsPhone
             PhoneApplicationService.Current.RaiseDeactivated();
             Pump();
             m_Tombstone = frame.m_BackStack.Select(e => e.Key).Concat(new[] { frame.m_CurrentUri }).ToList();
+            EndProcess();
+            m_bLocked = false;
+        }
+
+        // The app's process ends: its static fields are cleared, as a new process would find them.
+        private static void EndProcess()
+        {
+            if (Application.Current == null) return;
             foreach (Type t in Application.Current.GetType().Assembly.GetTypes().Where(t => !t.Name.Contains('<') && !t.IsGenericTypeDefinition))
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (!f.IsLiteral && !f.IsInitOnly && !f.Name.Contains('<'))
                         f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             Application.Current = null;
-            m_bLocked = false;
+            PhoneApplicationFrame.s_Current = null;
         }
 
         public void Activate()
@@ -394,8 +404,7 @@ namespace WindowsPhone
         public void Dispose()
         {
             IsClosed = true;
-            Application.Current = null;
-            PhoneApplicationFrame.s_Current = null;
+            EndProcess();
             SynchronizationContext.SetSynchronizationContext(m_PrevContext);
         }
 
@@ -438,7 +447,7 @@ namespace WindowsPhone
                 if (onScreen && (picker == null || picker.ListPickerMode != ListPickerMode.Normal))
                     for (int i = 0; i < items.Containers.Count; i++)
                         if (items.Containers[i].Visibility == Visibility.Visible)
-                            sb.AppendLine("  " + i + ": " + (items.Containers[i].IsSelected ? "* " : "") + ItemText(items.Containers[i]));
+                            sb.AppendLine("  " + i + ": " + (picker != null && items.Containers[i].IsSelected ? "* " : "") + ItemText(items.Containers[i]));
                 return;
             }
             foreach (UIElement child in el.VisualChildren) Print(child, shift, sb);

@@ -450,42 +450,17 @@ namespace System.Windows
         }
     }
 
-    // The layout model: a 480x800 portrait frame; an element is its Width/Height if set, else its parent's
-    // (less its margins); a TextBlock is as wide as its text; a StackPanel is the sum of its children along
-    // its orientation; list items stack at a fixed height. RenderTransforms are visual only and ignored.
+    // The layout model: a 480x800 portrait frame; an element is its Width/Height if set, else its parent's (less
+    // margins and padding) when it stretches, else the size of its content: a TextBlock is as wide as its text
+    // (a fixed width per character) and one line high, a StackPanel is the sum of its children along its
+    // orientation, list items stack at a fixed height. RenderTransforms are visual only and ignored.
     internal static class Layout
     {
         internal const double FrameWidth = 480, FrameHeight = 800, CharWidth = 16, LineHeight = 32, ItemHeight = 64;
 
-        private static bool Shown(UIElement el) { return el.Visibility == Visibility.Visible; }
-
-        internal static double Width(FrameworkElement e)
+        private static IEnumerable<FrameworkElement> Shown(IEnumerable<UIElement> children)
         {
-            if (!double.IsNaN(e.Width)) return e.Width;
-            if (e is PhoneApplicationFrame) return FrameWidth;
-            TextBlock text = e as TextBlock;
-            if (text != null) return (text.Text ?? "").Length * CharWidth + text.Padding.Left + text.Padding.Right;
-            StackPanel stack = e as StackPanel;
-            if (stack != null && stack.Orientation == Orientation.Horizontal)
-                return stack.Children.OfType<FrameworkElement>().Where(Shown).Sum(c => Width(c) + c.Margin.Left + c.Margin.Right);
-            FrameworkElement parent = e.m_Parent as FrameworkElement;
-            if (parent == null) return 0;
-            return Math.Max(0, Width(parent) - Padding(parent).Left - Padding(parent).Right - e.Margin.Left - e.Margin.Right);
-        }
-
-        internal static double Height(FrameworkElement e)
-        {
-            if (!double.IsNaN(e.Height)) return e.Height;
-            if (e is PhoneApplicationFrame) return FrameHeight;
-            TextBlock text = e as TextBlock;
-            if (text != null) return LineHeight + text.Padding.Top + text.Padding.Bottom;
-            if (e is ListBoxItem && e.m_Parent is ItemsControl) return ItemHeight;
-            StackPanel stack = e as StackPanel;
-            if (stack != null && stack.Orientation == Orientation.Vertical)
-                return stack.Children.OfType<FrameworkElement>().Where(Shown).Sum(c => Height(c) + c.Margin.Top + c.Margin.Bottom);
-            FrameworkElement parent = e.m_Parent as FrameworkElement;
-            if (parent == null) return 0;
-            return Math.Max(0, Height(parent) - Padding(parent).Top - Padding(parent).Bottom - e.Margin.Top - e.Margin.Bottom);
+            return children.OfType<FrameworkElement>().Where(c => c.Visibility == Visibility.Visible);
         }
 
         private static Thickness Padding(FrameworkElement e)
@@ -494,6 +469,59 @@ namespace System.Windows
             if (border != null) return border.Padding;
             Control control = e as Control;
             return control != null ? control.Padding : new Thickness();
+        }
+
+        private static bool Stacks(FrameworkElement parent, Orientation orientation)
+        {
+            StackPanel stack = parent as StackPanel;
+            return (stack != null && stack.Orientation == orientation) || (orientation == Orientation.Vertical && parent is ItemsControl);
+        }
+
+        // The size of the content, asked of the children only.
+        private static double DesiredWidth(FrameworkElement e)
+        {
+            if (!double.IsNaN(e.Width)) return e.Width;
+            Thickness pad = Padding(e);
+            TextBlock text = e as TextBlock;
+            if (text != null) return (text.Text ?? "").Length * CharWidth + pad.Left + pad.Right;
+            ContentControl content = e as ContentControl;
+            if (content != null && content.Content is string) return ((string)content.Content).Length * CharWidth + pad.Left + pad.Right;
+            IEnumerable<double> children = Shown(e.VisualChildren).Select(c => DesiredWidth(c) + c.Margin.Left + c.Margin.Right);
+            if (Stacks(e, Orientation.Horizontal)) return children.Sum() + pad.Left + pad.Right;
+            return children.DefaultIfEmpty(0).Max() + pad.Left + pad.Right;
+        }
+
+        private static double DesiredHeight(FrameworkElement e)
+        {
+            if (!double.IsNaN(e.Height)) return e.Height;
+            if (e is ListBoxItem && e.m_Parent is ItemsControl) return ItemHeight;
+            Thickness pad = Padding(e);
+            ContentControl content = e as ContentControl;
+            if (e is TextBlock || e is TextBox || (content != null && content.m_TemplateRoot == null && !(content.Content is UIElement)))
+                return LineHeight + pad.Top + pad.Bottom;
+            IEnumerable<double> children = Shown(e.VisualChildren).Select(c => DesiredHeight(c) + c.Margin.Top + c.Margin.Bottom);
+            if (Stacks(e, Orientation.Vertical)) return children.Sum() + pad.Top + pad.Bottom;
+            return children.DefaultIfEmpty(0).Max() + pad.Top + pad.Bottom;
+        }
+
+        internal static double Width(FrameworkElement e)
+        {
+            if (!double.IsNaN(e.Width)) return e.Width;
+            if (e is PhoneApplicationFrame) return FrameWidth;
+            FrameworkElement parent = e.m_Parent as FrameworkElement;
+            if (parent == null || e is TextBlock || e.HorizontalAlignment != HorizontalAlignment.Stretch || Stacks(parent, Orientation.Horizontal))
+                return DesiredWidth(e);
+            return Math.Max(0, Width(parent) - Padding(parent).Left - Padding(parent).Right - e.Margin.Left - e.Margin.Right);
+        }
+
+        internal static double Height(FrameworkElement e)
+        {
+            if (!double.IsNaN(e.Height)) return e.Height;
+            if (e is PhoneApplicationFrame) return FrameHeight;
+            FrameworkElement parent = e.m_Parent as FrameworkElement;
+            if (parent == null || e is TextBlock || e.VerticalAlignment != VerticalAlignment.Stretch || Stacks(parent, Orientation.Vertical))
+                return DesiredHeight(e);
+            return Math.Max(0, Height(parent) - Padding(parent).Top - Padding(parent).Bottom - e.Margin.Top - e.Margin.Bottom);
         }
 
         // The element's position relative to its parent.
@@ -505,18 +533,9 @@ namespace System.Windows
             double aw = Width(parent) - pad.Left - pad.Right, ah = Height(parent) - pad.Top - pad.Bottom;
             double x = pad.Left + Align((int)e.HorizontalAlignment, aw, Width(e), e.Margin.Left, e.Margin.Right);
             double y = pad.Top + Align((int)e.VerticalAlignment, ah, Height(e), e.Margin.Top, e.Margin.Bottom);
-            StackPanel stack = parent as StackPanel;
-            if (stack != null)
-            {
-                var before = stack.Children.TakeWhile(c => c != el).OfType<FrameworkElement>().Where(Shown);
-                if (stack.Orientation == Orientation.Horizontal)
-                    x = pad.Left + e.Margin.Left + before.Sum(c => Width(c) + c.Margin.Left + c.Margin.Right);
-                else
-                    y = pad.Top + e.Margin.Top + before.Sum(c => Height(c) + c.Margin.Top + c.Margin.Bottom);
-            }
-            ItemsControl items = parent as ItemsControl;
-            if (items != null)
-                y = pad.Top + items.Containers.TakeWhile(c => c != el).Where(Shown).Sum(c => Height(c));
+            var before = Shown(parent.VisualChildren.TakeWhile(c => c != el));
+            if (Stacks(parent, Orientation.Horizontal)) x = pad.Left + e.Margin.Left + before.Sum(c => Width(c) + c.Margin.Left + c.Margin.Right);
+            if (Stacks(parent, Orientation.Vertical)) y = pad.Top + e.Margin.Top + before.Sum(c => Height(c) + c.Margin.Top + c.Margin.Bottom);
             return new Point(x, y);
         }
 

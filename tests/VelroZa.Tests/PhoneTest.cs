@@ -45,6 +45,21 @@ namespace VelroZa.Tests
             }
         }
 
+        protected static bool FolderExists(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication()) return store.DirectoryExists(path);
+        }
+
+        // The screen's list items of one list, as "index: texts" lines.
+        protected string Items(string list)
+        {
+            string screen = Screen.Replace("\r", "");
+            int i = screen.IndexOf(list + ":", System.StringComparison.Ordinal);
+            if (i < 0) return null;
+            var lines = screen.Substring(i).Split('\n');
+            return string.Join("\n", System.Linq.Enumerable.TakeWhile(System.Linq.Enumerable.Skip(lines, 1), l => l.StartsWith("  ")));
+        }
+
         public void Dispose() { if (Phone != null) Phone.Dispose(); }
     }
 }
