@@ -59,6 +59,7 @@ namespace WindowsPhone
         private void Start(List<Uri> restoredPages)
         {
             Dispatcher.Reset(Thread.CurrentThread);
+            DispatcherSynchronizationContext.Reset();
             SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());
             PhoneApplicationFrame.s_Current = null;
             PhoneApplicationService.Current = null;

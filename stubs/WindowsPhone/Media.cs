@@ -292,6 +292,7 @@ namespace System.Windows.Media.Animation
         private readonly List<Tuple<object, PropertyPath, object>> m_Applied = new List<Tuple<object, PropertyPath, object>>();
         private ClockState m_State = ClockState.Stopped;
         private int m_iRun;
+        private bool m_bPending;
 
         public TimelineCollection Children { get; } = new TimelineCollection();
         public event EventHandler Completed;
@@ -317,16 +318,38 @@ namespace System.Windows.Media.Animation
             }
             m_State = ClockState.Active;
             int run = ++m_iRun;
-            Dispatcher.BeginInvoke(() =>
+            if (!m_bPending) DispatcherSynchronizationContext.Begin();
+            m_bPending = true;
+            var timer = new DispatcherTimer { Interval = Length() };
+            timer.Tick += (sender, e) =>
             {
+                timer.Stop();
                 if (run != m_iRun || m_State == ClockState.Stopped) return;
+                EndPending();
                 if (FillBehavior == FillBehavior.Stop) Stop(); else m_State = ClockState.Filling;
                 if (Completed != null) Completed(this, EventArgs.Empty);
-            });
+            };
+            timer.Start();
+        }
+
+        // Completed comes after the storyboard's time, as on the phone.
+        private TimeSpan Length()
+        {
+            if (Duration.HasTimeSpan) return (BeginTime ?? TimeSpan.Zero) + Duration.TimeSpan;
+            TimeSpan longest = Children.Select(c => (c.BeginTime ?? TimeSpan.Zero)
+                + TimeSpan.FromTicks((c.Duration.HasTimeSpan ? c.Duration.TimeSpan.Ticks : 0) * (c.AutoReverse ? 2 : 1))).DefaultIfEmpty(TimeSpan.Zero).Max();
+            return (BeginTime ?? TimeSpan.Zero) + longest;
+        }
+
+        private void EndPending()
+        {
+            if (m_bPending) DispatcherSynchronizationContext.End();
+            m_bPending = false;
         }
 
         public void Stop()
         {
+            EndPending();
             if (m_State == ClockState.Stopped) return;
             foreach (var applied in m_Applied) applied.Item2.SetValue(applied.Item1, applied.Item3);
             m_Applied.Clear();

@@ -89,6 +89,7 @@ namespace System.Windows.Threading
 
         internal static int Pending { get { return Volatile.Read(ref s_iPending); } }
         internal static void Begin() { Interlocked.Increment(ref s_iPending); }
+        internal static void Reset() { Volatile.Write(ref s_iPending, 0); }
         internal static void End() { Interlocked.Decrement(ref s_iPending); }
 
         public override void Post(SendOrPostCallback d, object state) { m_Dispatcher.BeginInvoke(() => d(state)); }

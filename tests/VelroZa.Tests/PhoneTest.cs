@@ -60,6 +60,37 @@ namespace VelroZa.Tests
             return string.Join("\n", System.Linq.Enumerable.TakeWhile(System.Linq.Enumerable.Skip(lines, 1), l => l.StartsWith("  ")));
         }
 
-        public void Dispose() { if (Phone != null) Phone.Dispose(); }
+        // The PC side: the server stand-in over a fresh folder, on a free loopback port.
+        protected ObtatroServer.Server Server;
+
+        protected ObtatroServer.Server StartServer()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "velroza-pc-" + Guid.NewGuid().ToString("N"));
+            return Server = new ObtatroServer.Server(folder, ObtatroServer.Server.FreePort());
+        }
+
+        protected string Pc(string path) { return Path.Combine(Server.Folder, path); }
+
+        protected void PutPc(string path, string text = "")
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Pc(path.TrimEnd('/'))));
+            if (path.EndsWith("/")) Directory.CreateDirectory(Pc(path));
+            else File.WriteAllText(Pc(path), text);
+        }
+
+        // The local page's "remote" button, then the remote computer's address and port in its popup.
+        protected void OpenRemote(string address = "127.0.0.1")
+        {
+            Phone.AppBar(2);
+            Phone.Type("NetworkAddrTextBox", address);
+            Phone.Type("PortNumberTextBox", Server.Port.ToString());
+            Phone.Click("CommitButton");
+        }
+
+        public void Dispose()
+        {
+            if (Phone != null) Phone.Dispose();
+            if (Server != null) { Server.Dispose(); Directory.Delete(Server.Folder, true); }
+        }
     }
 }
