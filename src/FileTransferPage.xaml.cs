@@ -73,12 +73,12 @@ namespace VelroZa
             //参数
             if (NavigationContext.QueryString.TryGetValue("mode", out StrValue))
             {
-                if (string.Compare(StrValue,"上传    ") == 0)
+                if (string.Compare(StrValue,"upload") == 0)
                 {
                     enFileTransferMode = ZenteTroData_FileTransferQueue.EnumMode.upload;
                     return true;
                 }
-                else if (string.Compare(StrValue,"下载      ") == 0)
+                else if (string.Compare(StrValue,"download") == 0)
                 {
                     return true;
                 }
@@ -176,7 +176,7 @@ namespace VelroZa
                     //临时路径
                     m_bIsTempPathItem = true;
 
-                    if (NavigationContext.QueryString.TryGetValue("大小  ", out StrTemp))
+                    if (NavigationContext.QueryString.TryGetValue("size", out StrTemp))
                     {
                         if (!Int64.TryParse(StrTemp, out iFileSize))
                         {
@@ -192,7 +192,7 @@ namespace VelroZa
                     m_bIsTempPathItem = false;
 
                     //选择是什么
-                    if (NavigationContext.QueryString.TryGetValue("选择      ", out StrTemp))
+                    if (NavigationContext.QueryString.TryGetValue("sel", out StrTemp))
                     {
                         //是
                         int iSelIndex = -1;
@@ -201,7 +201,7 @@ namespace VelroZa
                         if (Int32.TryParse(StrTemp, out iSelIndex))
                         {
                             //文件夹指示
-                            if (NavigationContext.QueryString.TryGetValue("文件夹   ", out StrTemp))
+                            if (NavigationContext.QueryString.TryGetValue("folder", out StrTemp))
                             {
                                 if (StrTemp == "1")
                                 {
@@ -999,6 +999,7 @@ namespace VelroZa
                                 {
                                     Cleanup();
                                     HandlerIns.DownloadNextFileChunk();
+                                    return;
                                 }
                                 else
                                 {
@@ -1006,7 +1007,6 @@ namespace VelroZa
                                     enLoopState = ZenteTroDataItem_TRANSFER.EnumProgressState.done;
                                 }
 
-                                return;
                             }
                             else
                             {

@@ -519,7 +519,7 @@ namespace VelroZa
                     m_StrUploadPageParam = null;
                     return;
                 }
-                m_StrUploadPageParam += "&选择=      " + iSelItem.ToString();
+                m_StrUploadPageParam += "&sel=" + iSelItem.ToString();
             }
 
             if (!App.RemoteFolder.IsRemoteHostSet())

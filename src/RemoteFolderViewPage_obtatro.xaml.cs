@@ -416,7 +416,7 @@ namespace VelroZa
 			if (SelFileItem != null)
 			{
 				int	iIndex;
-				strNavigationStr += "&文件夹=   ";
+				strNavigationStr += "&folder=";
 				if (SelFileItem.IsFolder)
 				{
 					iIndex = App.RemoteFolder.Subfolders.IndexOf (SelFileItem);
@@ -431,7 +431,7 @@ namespace VelroZa
 				if (iIndex < 0)
 					return;
 
-				strNavigationStr += "&选择=      " + iIndex.ToString();
+				strNavigationStr += "&sel=" + iIndex.ToString();
 			}
 
 			base.NavigationService.Navigate (new Uri (strNavigationStr, UriKind.Relative));

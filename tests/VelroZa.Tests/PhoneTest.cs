@@ -79,10 +79,15 @@ namespace VelroZa.Tests
         }
 
         // The local page's "remote" button, then the remote computer's address and port in its popup.
-        protected void OpenRemote(string address = "127.0.0.1")
+        protected void OpenRemote()
         {
             Phone.AppBar(2);
-            Phone.Type("NetworkAddrTextBox", address);
+            EnterRemoteHost();
+        }
+
+        protected void EnterRemoteHost()
+        {
+            Phone.Type("NetworkAddrTextBox", "127.0.0.1");
             Phone.Type("PortNumberTextBox", Server.Port.ToString());
             Phone.Click("CommitButton");
         }
