@@ -321,7 +321,7 @@ namespace VelroZa
                     MessageBox.Show(" 手机不支持存储本地文件与其他程序（如微软的 Word文档）。                                                                ");
                     return;
             }
-            NavigationService.Navigate(new Uri(StrPageUriName + "?open=" + iFile.ToString() + "&远程=0    ", UriKind.Relative));
+            NavigationService.Navigate(new Uri(StrPageUriName + "?open=" + iFile.ToString() + "&remote=0", UriKind.Relative));
         }
 
         private bool DoCopyOrMove(bool bMove, ZenteTroDataItem_FILE SelFileItem = null)

@@ -407,7 +407,7 @@ namespace VelroZa
 				return;
 			}
 
-			this.NavigationService.Navigate (new Uri (StrPathAndQueryPrefix + "?open=" + iFileIdx.ToString() + "&远程=1    ", UriKind.Relative));
+			this.NavigationService.Navigate (new Uri (StrPathAndQueryPrefix + "?open=" + iFileIdx.ToString() + "&remote=1", UriKind.Relative));
 		}
 
 		private void DoDownload (ZenteTroDataItem_FILE SelFileItem = null)

@@ -465,14 +465,17 @@ namespace WindowsPhone
             var toggle = el as ToggleButton;
             if (toggle != null) return name + (toggle.IsChecked == true ? "[x] " : "[ ] ") + toggle.Content;
             var button = el as ButtonBase;
-            if (button != null) return name + "(" + (button.Content as string ?? "").Trim() + ")" + (button.IsEnabled ? "" : " (off)");
+            if (button != null) return name + "(" + (button.Content as string ?? Icon(button)).Trim() + ")" + (button.IsEnabled ? "" : " (off)");
             var picker = el as ListPicker;
             if (picker != null) return name + "< " + picker.SelectedItem + " >";
             var items = el as ItemsControl;
             if (items != null) return name + (items.Containers.Count == 0 ? "(empty)" : "");
             var image = el as Image;
             var bitmap = image != null ? image.Source as BitmapSource : null;
-            if (bitmap != null && bitmap.m_bOpened) return name + "image " + bitmap.PixelWidth + "x" + bitmap.PixelHeight;
+            var shape = image != null ? image.RenderTransform as CompositeTransform : null;
+            if (bitmap != null && bitmap.m_bOpened)
+                return name + "image " + bitmap.PixelWidth + "x" + bitmap.PixelHeight + (shape == null ? "" : string.Format(CultureInfo.InvariantCulture,
+                    " scale {0:0.##} at {1:0},{2:0}", shape.ScaleX, shape.TranslateX, shape.TranslateY));
             var media = el as MediaElement;
             if (media != null) return name + "media " + media.CurrentState;
             var browser = el as WebBrowser;
@@ -482,6 +485,14 @@ namespace WindowsPhone
             var progress = el as ProgressBar;
             if (progress != null && progress.IsIndeterminate) return name + "(busy)";
             return null;
+        }
+
+        // A button without text shows the file name of its image.
+        private static string Icon(ButtonBase button)
+        {
+            PropertyInfo p = button.GetType().GetProperties().FirstOrDefault(x => x.PropertyType == typeof(ImageSource));
+            var bitmap = p != null ? p.GetValue(button) as BitmapImage : null;
+            return bitmap != null && bitmap.UriSource != null ? Path.GetFileName(bitmap.UriSource.OriginalString) : "";
         }
 
         private static string ItemText(ContentControl container)

@@ -244,7 +244,7 @@ namespace Microsoft.Phone.Controls
             string html = Encoding.UTF8.GetString(data);
             m_Source = uri;
             m_Links = Regex.Matches(html, "href\\s*=\\s*[\"']([^\"']*)[\"']", RegexOptions.IgnoreCase).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-            m_Text = Regex.Replace(Regex.Replace(html, "<[^>]*>", " "), "\\s+", " ").Trim();
+            m_Text = Array.IndexOf(data, (byte)0) >= 0 ? "(" + data.Length + " bytes, not text)" : Regex.Replace(Regex.Replace(html, "<[^>]*>", " "), "\\s+", " ").Trim();
             if (LoadCompleted != null) LoadCompleted(this, new NavigationEventArgs(uri, null, NavigationMode.New));
         }
 

@@ -145,11 +145,11 @@ public static bool GetFileIndexFromPageQuery(IDictionary<string,string> QueryKey
 	bIsRemoteFile=false;
 
 	string PageParam;
-	if(!QueryKeyPairs.TryGetValue("打开  ",out PageParam) ||
+	if(!QueryKeyPairs.TryGetValue("open",out PageParam) ||
 		!int.TryParse(PageParam,out iFileIndex))
 			return false;
 	
-	if(QueryKeyPairs.TryGetValue("远程    ",out PageParam) && PageParam=="1")
+	if(QueryKeyPairs.TryGetValue("remote",out PageParam) && PageParam=="1")
 		bIsRemoteFile=true;
 
 	return true;
