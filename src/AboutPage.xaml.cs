@@ -20,6 +20,7 @@ namespace VelroZa
         {
             base.OnNavigatedTo(e);
             RunUnderLockedScreenCheckBox.IsChecked = App.StateFlags.ISSET_OptRunUnderLockedScreen();
+            VersionNumberTextBlock.Text = GetAppVersion();
         }
 
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)

@@ -144,7 +144,7 @@ namespace WindowsPhone
 
         // ---- finding what to touch ----
 
-        // An element by name in the page shown (popups included), shown ones first.
+        // An element by name in the page shown (popups included), shown ones first; else a button by its text.
         public FrameworkElement Find(string name)
         {
             FrameworkElement hidden = null;
@@ -162,6 +162,8 @@ namespace WindowsPhone
                 foreach (UIElement child in el.VisualChildren) queue.Enqueue(child);
             }
             if (hidden != null) return hidden;
+            var button = UIElement.Descendants(Page).OfType<ButtonBase>().FirstOrDefault(b => IsShown(b) && (b.Content as string ?? "").Trim() == name);
+            if (button != null) return button;
             throw new ArgumentException("No element named " + name + " on the page shown.");
         }
 
@@ -186,6 +188,7 @@ namespace WindowsPhone
         // A touch reaches only what is shown on the page, hit-test visible and enabled.
         private void CheckTouchable(UIElement target)
         {
+            CheckUnlocked();
             UIElement el = target;
             for (; el.m_Parent != null; el = el.m_Parent)
             {
@@ -302,8 +305,14 @@ namespace WindowsPhone
             Pump();
         }
 
+        private void CheckUnlocked()
+        {
+            if (m_bLocked) throw new InvalidOperationException("The screen is locked.");
+        }
+
         private IApplicationBar ShownAppBar()
         {
+            CheckUnlocked();
             IApplicationBar bar = Page.ApplicationBar;
             if (bar == null || !bar.IsVisible) throw new InvalidOperationException("No application bar is shown.");
             return bar;
@@ -348,6 +357,7 @@ namespace WindowsPhone
         // The back key: the page may cancel it; else back to the previous page, or the app closes at the first.
         public void Back()
         {
+            CheckUnlocked();
             var e = new CancelEventArgs();
             Page.OnBackKeyPress(e);
             if (!e.Cancel)
