@@ -91,7 +91,7 @@ namespace VelroZa.Tests
             OpenRemote();
             Phone.Tap("FileListBox", 0, right: true);
             Phone.Select("MenuListBox", 0);
-            Assert.True(Phone.PumpUntil(() => Screen.Contains("menu: [0] 返回")));
+            Until(() => Screen.Contains("menu: [0] 返回"));
             Phone.Deactivate();
             Phone.Activate();
             Assert.Contains("== FileTransferPage", Screen);
@@ -109,6 +109,7 @@ namespace VelroZa.Tests
             OpenRemote();
             Phone.Tap("FileListBox", 0, right: true);
             Phone.Select("MenuListBox", 0);
+            Until(() => Screen.Contains("menu: [0] 返回"));
             Assert.Equal(IdleDetectionMode.Enabled, PhoneApplicationService.Current.ApplicationIdleDetectionMode);
             Phone.Back();
 
@@ -118,6 +119,7 @@ namespace VelroZa.Tests
             OpenRemote();
             Phone.Tap("FileListBox", 0, right: true);
             Phone.Select("MenuListBox", 0);
+            Until(() => Screen.Contains("menu: [0] 返回"));
             Assert.Equal(IdleDetectionMode.Disabled, PhoneApplicationService.Current.ApplicationIdleDetectionMode);
             Phone.Back();
             Assert.Equal(IdleDetectionMode.Enabled, PhoneApplicationService.Current.ApplicationIdleDetectionMode);

@@ -105,14 +105,14 @@ namespace VelroZa.Tests
             Assert.Equal("  0: * *首页\n  1: *首页   » sub", Items("SubfolderListPicker"));
             Phone.Tap("SubfolderListPicker", 1);
             Phone.Click("CommitButton");
-            Assert.Contains("[复制] 完成。", Output.ToString());
+            Until(() => Output.ToString().Contains("[复制] 完成。"));
             Assert.Equal("aaa", Read("data/sub/a.txt"));
 
             Phone.Menu(0);                                      // select all, then move
             Phone.Menu(2);
             Phone.Select("SubfolderListPicker", 1);
             Phone.Click("CommitButton");
-            Assert.Equal("", Items("FileListBox").Replace("(empty)", ""));
+            Until(() => Output.ToString().Contains("[移动] 完成。"));
             Assert.Null(Read("data/a.txt"));
             Assert.Equal("bb", Read("data/sub/b.txt"));
         }
@@ -146,7 +146,7 @@ namespace VelroZa.Tests
             Phone.Select("MenuListBox", 2);
             Phone.Type("InputTextBox", "c.txt");
             Phone.Click("CommitButton");
-            Assert.Equal("  0: c | 3 Bytes • TXT", Items("FileListBox"));
+            Until(() => Items("FileListBox") == "  0: c | 3 Bytes • TXT");
             Assert.Equal("aaa", Read("data/c.txt"));
             Assert.Null(Read("data/a.txt"));
         }

@@ -24,6 +24,12 @@ namespace VelroZa.Tests
 
         protected string Screen { get { return Phone.Screen(); } }
 
+        // For work that the app does on its own threads, which the emulator can't see.
+        protected void Until(Func<bool> condition)
+        {
+            Assert.True(Phone.PumpUntil(condition, 20000), Screen + Output);
+        }
+
         // A file or folder (path ending in '/') in the app's isolated storage.
         protected static void Put(string path, string text = "")
         {

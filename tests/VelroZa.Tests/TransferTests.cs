@@ -14,7 +14,7 @@ namespace VelroZa.Tests
         // The transfer page's session ends when its app bar (the "back" menu) shows.
         private void WaitForSession()
         {
-            Assert.True(Phone.PumpUntil(() => Screen.Contains("menu: [0] 返回"), 20000), Screen);
+            Until(() => Screen.Contains("menu: [0] 返回"));
         }
 
         private static byte[] ReadLocal(string path)
