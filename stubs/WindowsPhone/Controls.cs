@@ -49,7 +49,6 @@ namespace System.Windows.Controls
         public Collection<ColumnDefinition> ColumnDefinitions { get; } = new Collection<ColumnDefinition>();
 
         public static void SetRow(FrameworkElement element, int value) { element.SetValue(RowProperty, value); }
-        public static int GetRow(FrameworkElement element) { return (int)element.GetValue(RowProperty); }
         public static void SetColumn(FrameworkElement element, int value) { element.SetValue(ColumnProperty, value); }
         public static void SetRowSpan(FrameworkElement element, int value) { element.SetValue(RowSpanProperty, value); }
         public static void SetColumnSpan(FrameworkElement element, int value) { element.SetValue(ColumnSpanProperty, value); }
@@ -162,8 +161,6 @@ namespace System.Windows.Controls
         }
         public int SelectionStart { get; set; }
         public int SelectionLength { get; set; }
-        public int MaxLength { get; set; }
-        public TextWrapping TextWrapping { get; set; }
     }
 
     public class Button : ButtonBase { }
@@ -438,8 +435,6 @@ namespace System.Windows.Controls.Primitives
 
     public abstract class RangeBase : Control
     {
-        public double Minimum { get; set; }
-        public double Maximum { get; set; } = 100;
         public double Value { get; set; }
     }
 

@@ -36,7 +36,6 @@ namespace System.Windows.Input
     {
         internal ManipulationDelta(Point translation) { Translation = translation; }
         public Point Translation { get; }
-        public Point Scale { get { return new Point(1, 1); } }
     }
 
     public sealed class ManipulationVelocities
@@ -54,10 +53,9 @@ namespace System.Windows.Input
 
     public sealed class ManipulationDeltaEventArgs : RoutedEventArgs
     {
-        internal ManipulationDeltaEventArgs(Point origin, ManipulationDelta cumulative) { ManipulationOrigin = origin; CumulativeManipulation = DeltaManipulation = cumulative; }
+        internal ManipulationDeltaEventArgs(Point origin, ManipulationDelta cumulative) { ManipulationOrigin = origin; CumulativeManipulation = cumulative; }
         public Point ManipulationOrigin { get; }
         public ManipulationDelta CumulativeManipulation { get; }
-        public ManipulationDelta DeltaManipulation { get; }
         public bool Handled { get; set; }
     }
 

@@ -66,10 +66,7 @@ namespace System.Windows.Media
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
     }
 
-    public abstract class Brush : DependencyObject
-    {
-        public double Opacity { get; set; } = 1.0;
-    }
+    public abstract class Brush : DependencyObject { }
 
     public sealed class SolidColorBrush : Brush
     {
@@ -144,12 +141,6 @@ namespace System.Windows.Media
         public static DependencyObject GetChild(DependencyObject reference, int childIndex)
         {
             return ((UIElement)reference).VisualChildren.ElementAt(childIndex);
-        }
-
-        public static DependencyObject GetParent(DependencyObject reference)
-        {
-            UIElement el = reference as UIElement;
-            return el != null ? el.m_Parent : null;
         }
 
         // The shown elements of the subtree that hold the point (frame coordinates), topmost first.
@@ -299,9 +290,7 @@ namespace System.Windows.Media.Animation
 
         public static void SetTarget(Timeline timeline, DependencyObject target) { timeline.m_Target = target; }
         public static void SetTargetName(Timeline element, string name) { element.m_TargetName = name; }
-        public static string GetTargetName(Timeline element) { return element.m_TargetName; }
         public static void SetTargetProperty(Timeline element, PropertyPath path) { element.m_TargetProperty = path; }
-        public static PropertyPath GetTargetProperty(Timeline element) { return element.m_TargetProperty; }
 
         public void Begin()
         {

@@ -46,7 +46,6 @@ namespace System.Windows.Navigation
         private readonly Microsoft.Phone.Controls.PhoneApplicationFrame m_Frame;
         internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame) { m_Frame = frame; }
         public bool CanGoBack { get { return m_Frame.CanGoBack; } }
-        public Uri CurrentSource { get { return m_Frame.m_CurrentUri; } }
         public bool Navigate(Uri source) { return m_Frame.Navigate(source); }
         public void GoBack() { m_Frame.GoBack(); }
     }
@@ -83,8 +82,6 @@ namespace Microsoft.Phone.Controls
         public event EventHandler<OrientationChangedEventArgs> OrientationChanged;
 
         protected internal virtual void OnBackKeyPress(CancelEventArgs e) { }
-
-        internal void RaiseOrientationChanged() { if (OrientationChanged != null) OrientationChanged(this, new OrientationChangedEventArgs(Orientation)); }
     }
 
     // The app's frame: a back stack of page instances (or only their URIs after tombstoning). Navigate creates
@@ -209,10 +206,8 @@ namespace Microsoft.Phone.Controls
         internal List<string> m_Links = new List<string>();
 
         public Uri Source { get { return m_Source; } }
-        public bool IsScriptEnabled { get; set; }
         public event EventHandler<NavigatingEventArgs> Navigating;
         public event LoadCompletedEventHandler LoadCompleted;
-        public event NavigationFailedEventHandler NavigationFailed;
 
         public void Navigate(Uri uri)
         {
@@ -236,11 +231,7 @@ namespace Microsoft.Phone.Controls
 
         private void Show(Uri uri, byte[] data)
         {
-            if (data == null)
-            {
-                if (NavigationFailed != null) NavigationFailed(this, new NavigationFailedEventArgs(uri, new IOException("Cannot load " + uri)));
-                return;
-            }
+            if (data == null) return;
             string html = Encoding.UTF8.GetString(data);
             m_Source = uri;
             m_Links = Regex.Matches(html, "href\\s*=\\s*[\"']([^\"']*)[\"']", RegexOptions.IgnoreCase).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
@@ -266,7 +257,7 @@ namespace Microsoft.Phone.Shell
     public enum IdleDetectionMode { Enabled, Disabled }
 
     public sealed class LaunchingEventArgs : EventArgs { }
-    public sealed class ActivatedEventArgs : EventArgs { public bool IsApplicationInstancePreserved { get { return false; } } }
+    public sealed class ActivatedEventArgs : EventArgs { }
     public sealed class DeactivatedEventArgs : EventArgs { }
     public sealed class ClosingEventArgs : EventArgs { }
 
@@ -276,7 +267,6 @@ namespace Microsoft.Phone.Shell
 
         public static PhoneApplicationService Current { get; internal set; }
         public IdleDetectionMode ApplicationIdleDetectionMode { get; set; }
-        public IdleDetectionMode UserIdleDetectionMode { get; set; }
 
         public event EventHandler<LaunchingEventArgs> Launching;
         public event EventHandler<ActivatedEventArgs> Activated;
@@ -329,7 +319,6 @@ namespace Microsoft.Phone.Shell
     {
         public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.RegisterAttached("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
         public static void SetIsVisible(DependencyObject element, bool isVisible) { element.SetValue(IsVisibleProperty, isVisible); }
-        public static bool GetIsVisible(DependencyObject element) { return (bool)element.GetValue(IsVisibleProperty); }
     }
 }
 
@@ -340,7 +329,6 @@ namespace Microsoft.Phone.Tasks
     public class TaskEventArgs : EventArgs
     {
         public TaskResult TaskResult { get; internal set; }
-        public Exception Error { get; internal set; }
     }
 
     public class PhotoResult : TaskEventArgs
@@ -375,8 +363,7 @@ namespace Microsoft.Phone.Tasks
 
     public sealed class MarketplaceDetailTask
     {
-        public string ContentIdentifier { get; set; }
-        public void Show() { WindowsPhone.Emulator.Output.WriteLine("MarketplaceDetailTask: " + (ContentIdentifier ?? "this app's details page")); }
+        public void Show() { WindowsPhone.Emulator.Output.WriteLine("MarketplaceDetailTask: this app's details page"); }
     }
 }
 

@@ -81,13 +81,6 @@ namespace Microsoft.Phone.Controls
         public static readonly DependencyProperty GestureListenerProperty =
             DependencyProperty.RegisterAttached("GestureListener", typeof(GestureListener), typeof(GestureService), null);
 
-        public static GestureListener GetGestureListener(DependencyObject obj)
-        {
-            var listener = (GestureListener)obj.GetValue(GestureListenerProperty);
-            if (listener == null) obj.SetValue(GestureListenerProperty, listener = new GestureListener());
-            return listener;
-        }
-
         public static void SetGestureListener(DependencyObject obj, GestureListener value) { obj.SetValue(GestureListenerProperty, value); }
 
         internal static void Raise(UIElement source, string gesture, GestureEventArgs e)

@@ -109,19 +109,7 @@ namespace System.Windows
     public class PropertyMetadata
     {
         public PropertyMetadata(object defaultValue) { DefaultValue = defaultValue; }
-        public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback) { DefaultValue = defaultValue; Callback = propertyChangedCallback; }
         internal object DefaultValue { get; }
-        internal PropertyChangedCallback Callback { get; }
-    }
-
-    public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
-
-    public class DependencyPropertyChangedEventArgs : EventArgs
-    {
-        internal DependencyPropertyChangedEventArgs(DependencyProperty property, object oldValue, object newValue) { Property = property; OldValue = oldValue; NewValue = newValue; }
-        public DependencyProperty Property { get; }
-        public object OldValue { get; }
-        public object NewValue { get; }
     }
 
     public sealed class DependencyProperty
@@ -164,8 +152,6 @@ namespace System.Windows
 
         public Dispatcher Dispatcher { get { return m_Dispatcher; } }
 
-        public bool CheckAccess() { return Dispatcher.CheckAccess(); }
-
         public object GetValue(DependencyProperty dp)
         {
             object value;
@@ -177,16 +163,8 @@ namespace System.Windows
         {
             if (value != null && !dp.PropertyType.IsInstanceOfType(value))
                 value = Convert.ChangeType(value, Nullable.GetUnderlyingType(dp.PropertyType) ?? dp.PropertyType, CultureInfo.InvariantCulture);
-            object old = GetValue(dp);
             if (m_Values == null) m_Values = new Dictionary<DependencyProperty, object>();
             m_Values[dp] = value;
-            if (dp.Metadata != null && dp.Metadata.Callback != null && !Equals(old, value))
-                dp.Metadata.Callback(this, new DependencyPropertyChangedEventArgs(dp, old, value));
-        }
-
-        public void ClearValue(DependencyProperty dp)
-        {
-            if (m_Values != null) m_Values.Remove(dp);
         }
     }
 
