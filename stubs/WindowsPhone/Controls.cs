@@ -6,10 +6,12 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Navigation;
+using System.Windows.Threading;
 
 namespace System.Windows.Controls
 {
@@ -326,21 +328,39 @@ namespace System.Windows.Controls
     }
 
     // Plays nothing: opening a source reads it; unreadable raises MediaFailed, readable raises MediaOpened and
-    // plays. It decodes nothing, so there is no duration and no video size.
+    // plays. It decodes nothing, so there is no video size, and only a RIFF/WAVE file has a length (its data
+    // chunk's size over the byte rate in its fmt chunk): then NaturalDuration has it and CanSeek is true; every
+    // other file has no duration and no seeking. While playing, Position moves on with the clock; when it
+    // reaches the length, the state becomes Paused and MediaEnded is raised.
     public sealed class MediaElement : FrameworkElement
     {
         private Uri m_Source;
         private MediaElementState m_State = MediaElementState.Closed;
         private int m_iOpen;
         private bool m_bOpened;
+        private TimeSpan? m_Length;
+        private TimeSpan m_Position;
+        private DateTime m_PositionTime;      // when m_Position was taken; the clock runs from there while playing
+        private DispatcherTimer m_EndTimer;
 
         public bool AutoPlay { get; set; } = true;
         public MediaElementState CurrentState { get { return m_State; } }
-        public TimeSpan Position { get; set; }
-        public Duration NaturalDuration { get { return Duration.Automatic; } }
+        public Duration NaturalDuration { get { return m_Length.HasValue ? new Duration(m_Length.Value) : Duration.Automatic; } }
         public int NaturalVideoWidth { get { return 0; } }
         public int NaturalVideoHeight { get { return 0; } }
-        public bool CanSeek { get { return false; } }
+        public bool CanSeek { get { return m_Length.HasValue; } }
+
+        public TimeSpan Position
+        {
+            get { return Clamp(m_State == MediaElementState.Playing ? m_Position + (DateTime.UtcNow - m_PositionTime) : m_Position); }
+            set { m_Position = Clamp(value); m_PositionTime = DateTime.UtcNow; WatchEnd(); }
+        }
+
+        private TimeSpan Clamp(TimeSpan position)
+        {
+            if (position < TimeSpan.Zero) return TimeSpan.Zero;
+            return m_Length.HasValue && position > m_Length.Value ? m_Length.Value : position;
+        }
 
         public event RoutedEventHandler MediaOpened;
         public event RoutedEventHandler MediaEnded;
@@ -355,7 +375,7 @@ namespace System.Windows.Controls
                 m_Source = value;
                 if (value == null) { Close(); return; }
                 int open = Open();
-                Fetch.Start(value, bytes => Dispatcher.BeginInvoke(() => Opened(open, bytes != null && bytes.Length > 0)));
+                Fetch.Start(value, bytes => Dispatcher.BeginInvoke(() => Opened(open, bytes)));
             }
         }
 
@@ -363,45 +383,83 @@ namespace System.Windows.Controls
         {
             m_Source = null;
             int open = Open();
-            bool readable;
-            try { readable = stream.ReadByte() >= 0; stream.Dispose(); }
-            catch { readable = false; }
-            Dispatcher.BeginInvoke(() => Opened(open, readable));
+            byte[] bytes;
+            try { using (stream) using (var ms = new MemoryStream()) { stream.CopyTo(ms); bytes = ms.ToArray(); } }
+            catch { bytes = null; }
+            Dispatcher.BeginInvoke(() => Opened(open, bytes));
         }
 
         private int Open()
         {
             m_bOpened = false;
+            m_Length = null;
             Position = TimeSpan.Zero;
             SetState(MediaElementState.Opening);
             return ++m_iOpen;
         }
 
-        private void Opened(int open, bool readable)
+        private void Opened(int open, byte[] bytes)
         {
             if (open != m_iOpen) return;
-            if (!readable)
+            if (bytes == null || bytes.Length == 0)
             {
                 SetState(MediaElementState.Closed);
                 if (MediaFailed != null) MediaFailed(this, new ExceptionRoutedEventArgs(new Exception("AG_E_NETWORK_ERROR")) { OriginalSource = this });
                 return;
             }
             m_bOpened = true;
+            m_Length = WaveLength(bytes);
             if (MediaOpened != null) MediaOpened(this, new RoutedEventArgs { OriginalSource = this });
             SetState(AutoPlay ? MediaElementState.Playing : MediaElementState.Paused);
+        }
+
+        // A RIFF/WAVE file's length: the size of its data chunk over the byte rate in its fmt chunk; else none.
+        private static TimeSpan? WaveLength(byte[] bytes)
+        {
+            if (bytes.Length < 12 || Encoding.ASCII.GetString(bytes, 0, 4) != "RIFF" || Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE") return null;
+            uint byteRate = 0;
+            for (long i = 12; i + 8 <= bytes.Length; i += 8 + ((BitConverter.ToUInt32(bytes, (int)i + 4) + 1L) & ~1L))
+            {
+                string chunk = Encoding.ASCII.GetString(bytes, (int)i, 4);
+                if (chunk == "fmt " && i + 20 <= bytes.Length) byteRate = BitConverter.ToUInt32(bytes, (int)i + 16);
+                if (chunk == "data" && byteRate > 0) return TimeSpan.FromSeconds((double)BitConverter.ToUInt32(bytes, (int)i + 4) / byteRate);
+            }
+            return null;
         }
 
         private void Close() { ++m_iOpen; m_bOpened = false; SetState(MediaElementState.Closed); }
 
         public void Play() { if (m_bOpened) SetState(MediaElementState.Playing); }
         public void Pause() { if (m_bOpened) SetState(MediaElementState.Paused); }
-        public void Stop() { if (m_bOpened) { Position = TimeSpan.Zero; SetState(MediaElementState.Stopped); } }
+        public void Stop() { if (m_bOpened) { SetState(MediaElementState.Stopped); Position = TimeSpan.Zero; } }
 
         private void SetState(MediaElementState state)
         {
             if (m_State == state) return;
+            m_Position = Position;                // the clock stops, or starts, here
+            m_PositionTime = DateTime.UtcNow;
             m_State = state;
+            WatchEnd();
             Dispatcher.BeginInvoke(() => { if (CurrentStateChanged != null) CurrentStateChanged(this, new RoutedEventArgs { OriginalSource = this }); });
+        }
+
+        // While playing a file with a length, a timer on the UI queue ends it when Position reaches the length.
+        private void WatchEnd()
+        {
+            if (m_EndTimer == null)
+            {
+                m_EndTimer = new DispatcherTimer();
+                m_EndTimer.Tick += (s, e) =>
+                {
+                    SetState(MediaElementState.Paused);
+                    m_Position = m_Length.Value;
+                    Dispatcher.BeginInvoke(() => { if (MediaEnded != null) MediaEnded(this, new RoutedEventArgs { OriginalSource = this }); });
+                };
+            }
+            m_EndTimer.Stop();
+            if (m_State != MediaElementState.Playing || !m_Length.HasValue) return;
+            m_EndTimer.Interval = m_Length.Value - Position;
+            m_EndTimer.Start();
         }
     }
 

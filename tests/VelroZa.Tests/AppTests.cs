@@ -137,7 +137,7 @@ namespace VelroZa.Tests
             Phone.Wait(1500);                                   // the player's status timer would have ticked
             Assert.Contains("TextBlock_CurrentState: PLAYING", Screen);
             Phone.Unlock();
-            Assert.Contains("TextBlock_CurrentState: 00:00", Screen);
+            Assert.Matches("TextBlock_CurrentState: 00:0[12]", Screen);      // the position moved on meanwhile
         }
     }
 }

@@ -22,6 +22,18 @@ namespace VelroZa.Tests
             using (Stream s = store.CreateFile(path)) s.Write(data, 0, data.Length);
         }
 
+        // A silent WAV: 8000 16-bit mono samples a second.
+        private static byte[] Wav(double seconds)
+        {
+            int size = 2 * (int)(8000 * seconds);
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms, System.Text.Encoding.ASCII);
+            w.Write("RIFF".ToCharArray()); w.Write(36 + size); w.Write("WAVEfmt ".ToCharArray());
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+            w.Write("data".ToCharArray()); w.Write(size); w.Write(new byte[size]);
+            return ms.ToArray();
+        }
+
         private void Open(int index)
         {
             Phone.Tap("FileListBox", index, right: true);
@@ -128,7 +140,7 @@ namespace VelroZa.Tests
         public void MediaPlayerPlayPauseAndFiles()
         {
             Put("data/a.mp3", "aaa");
-            Put("data/b.wav", "bbb");
+            PutBytes("data/b.wav", Wav(4));
             Put("data/c.txt", "c");
             Launch();
             Open(0);
@@ -148,8 +160,23 @@ namespace VelroZa.Tests
             Assert.Contains("未找到以前的媒体文件。", Output.ToString());
             Assert.Contains("TextBlock_MediaName: a", Screen);
 
-            Phone.Swipe("Border_PlayPositionBase", -50);        // the stand-in decodes no duration: no seeking
-            Assert.Contains("TextBlock_CurrentState: 此工具不支持改变播放位置。", Screen);
+            Phone.Click("Button_MediaNext");                    // a WAV has a length: seeking
+            Assert.Contains("TextBlock_TotalTime: 00:04", Screen);
+            double width = Phone.Find("Border_PlayPositionBase").ActualWidth;
+            Phone.Swipe("Border_PlayPositionBase", width / 8);  // from the middle to 5/8: 2.5 s
+            Assert.Contains("TextBlock_CurrentState: 00:02", Screen);
+            Assert.InRange(Phone.Find("Border_CurrentPlayPosition").Width, width * 0.62, width * 0.64);
+        }
+
+        [Fact]
+        public void MediaPlayerPlaysTheNextFileAtTheEnd()
+        {
+            Put("data/b.mp3", "bbb");
+            PutBytes("data/a.wav", Wav(0.3));
+            Launch();
+            Open(0);
+            Until(() => Screen.Contains("TextBlock_MediaName: b"));
+            Assert.Contains("MediaPlayer: media Playing", Screen);
         }
 
         [Fact]
