@@ -678,37 +678,58 @@ namespace VelroZa
 
             private void OnRequestStreamReady(IAsyncResult result)
             {
-                //得到数据包的流
-                Stream HTTP_stream 
-                    = m_HTTP_request.EndGetRequestStream(result);
+                string StrMsg = null;
 
-
-                //如果文件不是打开的
-                if (m_FileStream == null)
+                try
                 {
-                    using (IsolatedStorageFile f = IsolatedStorageFile.GetUserStoreForApplication())
+                    //得到数据包的流
+                    Stream HTTP_stream 
+                        = m_HTTP_request.EndGetRequestStream(result);
+
+
+                    //如果文件不是打开的
+                    if (m_FileStream == null)
                     {
-                        if (m_bIsTempPathItem)
+                        using (IsolatedStorageFile f = IsolatedStorageFile.GetUserStoreForApplication())
                         {
-                            //打开
-                            m_FileStream = AppUtil.OpenTempFileStream(m_SourceItem.GetFilePath(), FileMode.Open, f);
+                            if (m_bIsTempPathItem)
+                            {
+                                //打开
+                                m_FileStream = AppUtil.OpenTempFileStream(m_SourceItem.GetFilePath(), FileMode.Open, f);
+                            }
+                            else
+                            {
+                                //打开
+                                m_FileStream =
+                                    f.OpenFile(App.LocalFolder.GetAbsLocalPath(m_SourceItem.GetFilePath()), FileMode.Open);
+                            }
                         }
-                        else
-                        {
-                            //打开
-                            m_FileStream =
-                                f.OpenFile(App.LocalFolder.GetAbsLocalPath(m_SourceItem.GetFilePath()), FileMode.Open);
-                        }
+                    }
+
+                    //启动工作线程
+                    IChFileUploadThreadProc ThreadProcObj
+                                          = new IChFileUploadThreadProc(HTTP_stream);
+
+                    Thread UploadThread = new Thread(new ParameterizedThreadStart(ThreadProcObj.ThreadProc));
+
+                    UploadThread.Start(this);
+
+                    return;
+                }
+                catch (Exception Err)
+                {
+                    if (Err is WebException)
+                    {
+                        StrMsg = App.RemoteFolder.ProcessHttpResponse_GetStatusMsg((WebException)Err);
+                    }
+
+                    if (String.IsNullOrEmpty(StrMsg))
+                    {
+                        StrMsg = Err.Message;
                     }
                 }
 
-                //启动工作线程
-                IChFileUploadThreadProc ThreadProcObj
-                                      = new IChFileUploadThreadProc(HTTP_stream);
-
-                Thread UploadThread = new Thread(new ParameterizedThreadStart(ThreadProcObj.ThreadProc));
-
-                UploadThread.Start(this);
+                FinishItem(ZenteTroDataItem_TRANSFER.EnumProgressState.aborted, StrMsg);
             }
 
             //Upload worker thread

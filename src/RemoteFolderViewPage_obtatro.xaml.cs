@@ -560,7 +560,7 @@ namespace VelroZa
 
 				Dispatcher.BeginInvoke (() =>
 				{
-					this.NavigationService.Navigate (new Uri (@"/FileTransferPage.xaml?mode=upload&temp=" + StrFileName + "&size=" + iFileSize.ToString(), UriKind.Relative));
+					this.NavigationService.Navigate (new Uri (@"/FileTransferPage.xaml?mode=upload&temp=" + Uri.EscapeDataString (StrFileName) + "&size=" + iFileSize.ToString(), UriKind.Relative));
 				});
 			}
 			catch (Exception ex)

@@ -136,6 +136,7 @@ namespace VelroZa.Tests
         public void RenameFile()
         {
             Put("data/a.txt", "aaa");
+            Put("data/b.txt", "bbb");
             Launch();
             Phone.Tap("FileListBox", 0, right: true);
             Phone.Select("MenuListBox", 2);
@@ -144,9 +145,15 @@ namespace VelroZa.Tests
             Assert.Contains("文件名已存在，不能重复。", Output.ToString());
             Phone.Tap("FileListBox", 0, right: true);
             Phone.Select("MenuListBox", 2);
+            Phone.Type("InputTextBox", "b.txt");                // another file's name
+            Phone.Click("CommitButton");
+            Until(() => Output.ToString().Split("文件名已存在").Length == 3);
+            Assert.Equal("bbb", Read("data/b.txt"));
+            Phone.Tap("FileListBox", 0, right: true);
+            Phone.Select("MenuListBox", 2);
             Phone.Type("InputTextBox", "c.txt");
             Phone.Click("CommitButton");
-            Until(() => Items("FileListBox") == "  0: c | 3 Bytes • TXT");
+            Until(() => Items("FileListBox") == "  0: b | 3 Bytes • TXT\n  1: c | 3 Bytes • TXT");
             Assert.Equal("aaa", Read("data/c.txt"));
             Assert.Null(Read("data/a.txt"));
         }

@@ -48,7 +48,7 @@ namespace VelroZa.Tests
         public void BrowseRemoteFoldersAndChangeComputer()
         {
             StartServer();
-            PutPc("Docs/d.txt", "d");
+            PutPc("Docs & #1/d.txt", "d");
             PutPc("Music/m.mp3", "mm");
             Launch();
             OpenRemote();
@@ -97,10 +97,10 @@ namespace VelroZa.Tests
             OpenRemote();
             Phone.Swipe("FileListBox", -300);
             Phone.AppBar(1);
-            Phone.Type("InputTextBox", "New");
+            Phone.Type("InputTextBox", "New & #2");
             Phone.Click("CommitButton");
-            Assert.Equal("  0: New", Items("SubfolderListBox"));
-            Assert.True(Directory.Exists(Pc("New")));
+            Assert.Equal("  0: New & #2", Items("SubfolderListBox"));
+            Assert.True(Directory.Exists(Pc("New & #2")));
         }
 
         [Fact]

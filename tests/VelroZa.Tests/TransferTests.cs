@@ -30,7 +30,7 @@ namespace VelroZa.Tests
             StartServer();
             File.WriteAllBytes(Pc("big.bin"), Big);
             PutPc("a.txt", "aaa");
-            PutPc("Docs/Sub/c.txt", "ccc");
+            PutPc("Docs/Sub & #2/c.txt", "ccc");
             Launch();
             OpenRemote();
             Phone.Tap("FileListBox", 1, right: true);           // big.bin's context menu: download
@@ -50,7 +50,7 @@ namespace VelroZa.Tests
             Phone.Tap("SubfolderListBox", 0, right: true);
             Phone.Select("MenuListBox", 0);
             WaitForSession();
-            Assert.Equal("ccc", Read("data/Docs/Sub/c.txt"));
+            Assert.Equal("ccc", Read("data/Docs/Sub & #2/c.txt"));
         }
 
         [Fact]
@@ -58,7 +58,7 @@ namespace VelroZa.Tests
         {
             StartServer();
             Put("data/a.txt", "aaa");
-            Put("data/Pics/Sub/c.txt", "ccc");
+            Put("data/Pics/Sub & #2/c.txt", "ccc");
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
             using (var s = store.CreateFile("data/big.bin")) s.Write(Big, 0, Big.Length);
             Launch();
@@ -79,15 +79,15 @@ namespace VelroZa.Tests
             Phone.Tap("SubfolderListBox", 0, right: true);
             Phone.Select("MenuListBox", 0);
             WaitForSession();
-            Assert.Contains("0: c.txt | 100% | DONE • 3 Bytes • Pics/Sub", Screen);
-            Assert.Equal("ccc", File.ReadAllText(Pc("Pics/Sub/c.txt")));
+            Assert.Contains("0: c.txt | 100% | DONE • 3 Bytes • Pics/Sub & #2", Screen);
+            Assert.Equal("ccc", File.ReadAllText(Pc("Pics/Sub & #2/c.txt")));
         }
 
         [Fact]
         public void UploadPhotoFromPicturesHub()
         {
             StartServer();
-            string photo = Path.Combine(Server.Folder, "..", "velroza-photo-" + Guid.NewGuid().ToString("N") + ".jpg");
+            string photo = Path.Combine(Server.Folder, "..", "velroza-photo&" + Guid.NewGuid().ToString("N") + ".jpg");
             File.WriteAllBytes(photo, Big.Take(5000).ToArray());
             Launch();
             OpenRemote();
@@ -106,6 +106,8 @@ namespace VelroZa.Tests
         {
             StartServer();
             PutPc("gone.txt", "x");
+            Put("data/a.txt", "a");
+            Put("data/b.txt", "b");
             Launch();
             OpenRemote();
             Phone.AppBar(1);                                    // nothing selected
@@ -118,6 +120,15 @@ namespace VelroZa.Tests
             WaitForSession();
             Assert.Contains("MessageBox: File not found: gone.txt", Output.ToString());
             Assert.Contains("0: gone.txt | 0% | ABORTED • 1 Bytes", Screen);
+
+            Phone.Back();
+            Phone.AppBar(2);                                    // the phone's folder: select all, upload
+            Phone.Menu(0);
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication()) store.DeleteFile("data/b.txt");
+            Phone.AppBar(1);
+            WaitForSession();
+            Assert.Contains("1: b.txt | 0% | ABORTED", Screen);
+            Assert.Contains("MessageBox: Operation not permitted on IsolatedStorageFileStream.", Output.ToString());
         }
     }
 }

@@ -70,7 +70,7 @@ namespace VelroZa.Tests
             StartServer();
             File.WriteAllBytes(Pc("a.png"), Png);
             PutPc("b.mp3", "mp3 data");
-            PutPc("c.txt", "text c");
+            PutPc("c#.txt", "text c");
             PutPc("d.docx", "doc");
             Launch();
             OpenRemote();
@@ -85,7 +85,7 @@ namespace VelroZa.Tests
             Phone.Back();
             Phone.Tap("FileListBox", 2, right: true);
             Phone.Select("MenuListBox", 1);
-            Assert.Contains("WebViewer: " + home + "c.txt\n  text c", Screen.Replace("\r", ""));
+            Assert.Contains("WebViewer: " + home + "c%23.txt\n  text c", Screen.Replace("\r", ""));
             Phone.Back();
             Phone.Tap("FileListBox", 0, right: true);           // "Web浏览器"
             Phone.Select("MenuListBox", 2);

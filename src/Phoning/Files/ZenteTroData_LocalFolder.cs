@@ -674,7 +674,8 @@ namespace VelroZa
                     }
                     else
                     {
-                        if (string.Compare(StrNewName, SourceFileItem.Name, StringComparison.OrdinalIgnoreCase) != 0)
+                        if (string.Compare(StrNewName, SourceFileItem.Name, StringComparison.OrdinalIgnoreCase) != 0
+                            && !IsolatedStorageFile.GetUserStoreForApplication().FileExists(Path.Combine(StrSrcAbsPath, StrNewName)))
                         {
                             DoFileTaskFromThread(IChFileTaskHandler.EnumFileTask.rename, SourceFileItem, StrNewName);
                             return;

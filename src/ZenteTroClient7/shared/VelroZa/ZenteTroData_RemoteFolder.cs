@@ -228,9 +228,9 @@ namespace VelroZa
             string StrUrl = "http://" + m_StrAddr + ":" + m_iPortNumber + _CONST_RemoteDataRoot;
             if (!string.IsNullOrEmpty(m_StrPath))
             {
-                StrUrl += "/" + m_StrPath.Replace(Path.DirectorySeparatorChar, '/');
+                StrUrl += "/" + Uri.EscapeDataString(m_StrPath.Replace(Path.DirectorySeparatorChar, '/')).Replace("%2F", "/");
             }
-            StrUrl += "/" + StrTargetFile;
+            StrUrl += "/" + Uri.EscapeDataString(StrTargetFile);
             return StrUrl;
         }
 
@@ -491,7 +491,7 @@ namespace VelroZa
             string Msg = "cmd=list";
             if (StrPath != null)
             {
-                Msg += "&path=" + StrPath.Replace(Path.DirectorySeparatorChar, '/');
+                Msg += "&path=" + Uri.EscapeDataString(StrPath.Replace(Path.DirectorySeparatorChar, '/'));
             }
 		    EmptyContent();
             SendHttpQuery(Msg, OnHttpReply_REFRESH);
@@ -508,7 +508,7 @@ namespace VelroZa
             this.OnFolderContentReady += OnFolderContentReady;
             if (!string.IsNullOrEmpty(StrPath))
             {
-                Msg += StrPath.Replace(Path.DirectorySeparatorChar, '/');
+                Msg += Uri.EscapeDataString(StrPath.Replace(Path.DirectorySeparatorChar, '/'));
 		    }
             if(!SendHttpQuery(Msg, OnHttpReply_LIST))
 		    {
@@ -560,7 +560,7 @@ namespace VelroZa
 			    int iPos = m_StrPath.LastIndexOf(Path.DirectorySeparatorChar);
 			    if(iPos > 0)
 			    {
-				    Msg += m_StrPath.Substring(0, iPos).Replace(Path.DirectorySeparatorChar, '/');
+				    Msg += Uri.EscapeDataString(m_StrPath.Substring(0, iPos).Replace(Path.DirectorySeparatorChar, '/'));
 			    }
 
 			    if(SendHttpQuery(Msg, OnHttpReply_LIST))
@@ -612,7 +612,7 @@ namespace VelroZa
 	        StrPath = StrPath.Trim();
 	        if(!string.IsNullOrEmpty(StrPath))
 	        {
-		        Msg += StrPath.Replace(Path.DirectorySeparatorChar, '/');
+		        Msg += Uri.EscapeDataString(StrPath.Replace(Path.DirectorySeparatorChar, '/'));
                 if (SendHttpQuery(Msg, OnHttpReply_CREATE_FOLDER, false))
                 {
                     return;
@@ -649,7 +649,7 @@ namespace VelroZa
 
         public string GetUploadHttpUrl(string StrFilePath, long iFileOffset)
         {
-            return GetHttpURL("cmd=upload&path=" + AppUtil.CombinePath(m_StrPath, StrFilePath).Replace(Path.DirectorySeparatorChar, '/') + "&p=" + iFileOffset.ToString());
+            return GetHttpURL("cmd=upload&path=" + Uri.EscapeDataString(AppUtil.CombinePath(m_StrPath, StrFilePath).Replace(Path.DirectorySeparatorChar, '/')) + "&p=" + iFileOffset.ToString());
 	    }
 
         #endregion
@@ -659,7 +659,7 @@ namespace VelroZa
 
         public string GetDownloadHttpUrl(string StrFilePath, long iFileOffset, long iSize)
         {
-            return GetHttpURL("cmd=download&path=" + AppUtil.CombinePath(m_StrPath, StrFilePath).Replace(Path.DirectorySeparatorChar, '/') + "&p=" + iFileOffset.ToString() + "&s=" + iSize.ToString());
+            return GetHttpURL("cmd=download&path=" + Uri.EscapeDataString(AppUtil.CombinePath(m_StrPath, StrFilePath).Replace(Path.DirectorySeparatorChar, '/')) + "&p=" + iFileOffset.ToString() + "&s=" + iSize.ToString());
         }
 
         #endregion
