@@ -50,7 +50,7 @@ namespace VelroZa {
                 return;
             }
             _contentLoaded = true;
-            System.Windows.Application.LoadComponent(this, new System.Uri("/VelroZa;component/VelroZa/FolderViewCtrl.xaml", System.UriKind.Relative));
+            System.Windows.Application.LoadComponent(this, new System.Uri("/VelroZa;component/FolderViewCtrl.xaml", System.UriKind.Relative));
             this.LayoutRoot = ((System.Windows.Controls.Grid)(this.FindName("LayoutRoot")));
             this.PageTitle = ((System.Windows.Controls.TextBlock)(this.FindName("PageTitle")));
             this.PathCaptionPanel = ((System.Windows.Controls.StackPanel)(this.FindName("PathCaptionPanel")));

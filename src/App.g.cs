@@ -28,7 +28,7 @@ namespace VelroZa {
                 return;
             }
             _contentLoaded = true;
-            System.Windows.Application.LoadComponent(this, new System.Uri("/VelroZa;component/VelroZa/App.xaml", System.UriKind.Relative));
+            System.Windows.Application.LoadComponent(this, new System.Uri("/VelroZa;component/App.xaml", System.UriKind.Relative));
         }
     }
 }
