@@ -21,7 +21,7 @@ namespace VelroZa
         private const string _CONST_ErrorMsg_TargetFolderNotFound = "没有找到目标文件夹。                   ";
         private const string _CONST_ErrorMsg_SourceFolderNotFound = "原文件夹没有找到。               "; 
 
-        private IChFileTransferHandler m_FileTransferHandler;   // owner of the current active HTTP connections & file stream
+        private FileTransferHandler m_FileTransferHandler;   // owner of the current active HTTP connections & file stream
 
         private DispatcherTimer m_TIMER_UpdateStatus;
 
@@ -249,7 +249,7 @@ namespace VelroZa
         private bool DoFileDownload(ZenteTroDataItem_TRANSFER SelItem)
         {
             m_FileTransferHandler =
-                IChFileTransferHandler.Start(this, SelItem, false);
+                FileTransferHandler.Start(this, SelItem, false);
 
             if (m_FileTransferHandler != null)
             {
@@ -298,7 +298,7 @@ namespace VelroZa
         private bool DoFileUpload(ZenteTroDataItem_TRANSFER SelItem)
         {
             m_FileTransferHandler =
-                IChFileTransferHandler.Start(this, SelItem, true);
+                FileTransferHandler.Start(this, SelItem, true);
 
             if (m_FileTransferHandler != null)
             {
@@ -518,7 +518,7 @@ namespace VelroZa
 
         ///////////////////////////////////////////////////////////////////////
         // Transfer Class
-        private class IChFileTransferHandler
+        private class FileTransferHandler
         {
             protected FileTransferPage m_UIPage         = null;
             protected ZenteTroDataItem_TRANSFER m_SourceItem          = null;
@@ -536,18 +536,18 @@ namespace VelroZa
             ///////////////////////////////////////////////////////////////////
             // Init
 
-            public IChFileTransferHandler(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem)
+            public FileTransferHandler(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem)
             {
                 m_UIPage    = UIPage;
                 m_SourceItem = SelItem;
                 TransferredSize = 0;
             }
 
-            public static IChFileTransferHandler Start(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem, bool bUpload)
+            public static FileTransferHandler Start(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem, bool bUpload)
             {
                 if (bUpload)
                 {
-                    IChFileTransferHandler_UPLOAD NewUploadHandler = new IChFileTransferHandler_UPLOAD(UIPage, SelItem, UIPage.m_bIsTempPathItem);
+                    FileTransferHandler_UPLOAD NewUploadHandler = new FileTransferHandler_UPLOAD(UIPage, SelItem, UIPage.m_bIsTempPathItem);
                     if (NewUploadHandler.Start())
                     {
                         return NewUploadHandler;
@@ -555,7 +555,7 @@ namespace VelroZa
                 }
                 else
                 {
-                    IChFileTransferHandler_DOWNLOAD NewDownloadHandler = new IChFileTransferHandler_DOWNLOAD(UIPage, SelItem);
+                    FileTransferHandler_DOWNLOAD NewDownloadHandler = new FileTransferHandler_DOWNLOAD(UIPage, SelItem);
                     if (NewDownloadHandler.Start())
                     {
                         return NewDownloadHandler;
@@ -632,7 +632,7 @@ namespace VelroZa
             }
         }
 
-        private class IChFileTransferHandler_UPLOAD : IChFileTransferHandler
+        private class FileTransferHandler_UPLOAD : FileTransferHandler
         {
             ///////////////////////////////////////////////////////////////////
             // Constants
@@ -640,7 +640,7 @@ namespace VelroZa
 
             private bool m_bIsTempPathItem = false;
 
-            public IChFileTransferHandler_UPLOAD(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem, bool bIsTempPathItem = false)
+            public FileTransferHandler_UPLOAD(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem, bool bIsTempPathItem = false)
                 : base(UIPage, SelItem)
             {
                 m_bIsTempPathItem = bIsTempPathItem;
@@ -707,8 +707,8 @@ namespace VelroZa
                     }
 
                     //启动工作线程
-                    IChFileUploadThreadProc ThreadProcObj
-                                          = new IChFileUploadThreadProc(HTTP_stream);
+                    FileUploadThreadProc ThreadProcObj
+                                          = new FileUploadThreadProc(HTTP_stream);
 
                     Thread UploadThread = new Thread(new ParameterizedThreadStart(ThreadProcObj.ThreadProc));
 
@@ -733,11 +733,11 @@ namespace VelroZa
             }
 
             //Upload worker thread
-            private class IChFileUploadThreadProc
+            private class FileUploadThreadProc
             {
                 private Stream m_HTTP_stream;
 
-                public IChFileUploadThreadProc(Stream HttpStream)
+                public FileUploadThreadProc(Stream HttpStream)
                 {
                     m_HTTP_stream = HttpStream;
                 }
@@ -754,8 +754,8 @@ namespace VelroZa
 
                 public void ThreadProc(object ParamObj)
                 {
-                    IChFileTransferHandler_UPLOAD HandlerIns
-                        = (IChFileTransferHandler_UPLOAD)ParamObj;
+                    FileTransferHandler_UPLOAD HandlerIns
+                        = (FileTransferHandler_UPLOAD)ParamObj;
 
                     string StrMsg = null;
 
@@ -859,9 +859,9 @@ namespace VelroZa
 
         }
 
-        private class IChFileTransferHandler_DOWNLOAD : IChFileTransferHandler
+        private class FileTransferHandler_DOWNLOAD : FileTransferHandler
         {
-            public IChFileTransferHandler_DOWNLOAD(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem)
+            public FileTransferHandler_DOWNLOAD(FileTransferPage UIPage, ZenteTroDataItem_TRANSFER SelItem)
                 : base(UIPage, SelItem)
             {
             }
@@ -925,8 +925,8 @@ namespace VelroZa
                         }
 
                         //启动工作线程
-                        IChFileDownloadThreadProc ThreadProcObj
-                                              = new IChFileDownloadThreadProc(response);
+                        FileDownloadThreadProc ThreadProcObj
+                                              = new FileDownloadThreadProc(response);
 
                         Thread RecvThread = new Thread(new ParameterizedThreadStart(ThreadProcObj.ThreadProc));
 
@@ -956,11 +956,11 @@ namespace VelroZa
             }
 
             //Download worker thread
-            private class IChFileDownloadThreadProc
+            private class FileDownloadThreadProc
             {
                 private HttpWebResponse m_HTTP_response;
 
-                public IChFileDownloadThreadProc(HttpWebResponse HTTP_response)
+                public FileDownloadThreadProc(HttpWebResponse HTTP_response)
                 {
                     m_HTTP_response = HTTP_response;
                 }
@@ -976,8 +976,8 @@ namespace VelroZa
 
                 public void ThreadProc(object ParamObj)
                 {
-                    IChFileTransferHandler_DOWNLOAD HandlerIns
-                        = (IChFileTransferHandler_DOWNLOAD)ParamObj;
+                    FileTransferHandler_DOWNLOAD HandlerIns
+                        = (FileTransferHandler_DOWNLOAD)ParamObj;
 
                     ZenteTroDataItem_TRANSFER.EnumProgressState enLoopState = ZenteTroDataItem_TRANSFER.EnumProgressState.aborted;
                     string StrMsg = null;

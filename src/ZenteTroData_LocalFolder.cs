@@ -11,7 +11,7 @@ namespace VelroZa
 {
     public class ZenteTroData_LocalFolder : ZenteTroData_FolderBase
     {
-        class IChFileTaskHandler
+        class FileTaskHandler
         {
             struct PROGRESS
             {
@@ -47,7 +47,7 @@ namespace VelroZa
                 get { return m_enFileTask.ToString(); }
             }
 
-            public IChFileTaskHandler(ZenteTroData_LocalFolder SourceFolder, ZenteTroDataItem_FILE SourceFileItem)
+            public FileTaskHandler(ZenteTroData_LocalFolder SourceFolder, ZenteTroDataItem_FILE SourceFileItem)
             {
                 m_SourceFolder = SourceFolder;
                 m_SourceFileItem = SourceFileItem;
@@ -174,15 +174,15 @@ namespace VelroZa
                 });
             }
 
-            public static IChFileTaskHandler Start(EnumFileTask enFileTask, ZenteTroData_LocalFolder SourceFolder, ZenteTroDataItem_FILE SourceFileItem, string StrDestPath)
+            public static FileTaskHandler Start(EnumFileTask enFileTask, ZenteTroData_LocalFolder SourceFolder, ZenteTroDataItem_FILE SourceFileItem, string StrDestPath)
             {
-                IChFileTaskHandler TaskHandler = new IChFileTaskHandler(SourceFolder, SourceFileItem);
+                FileTaskHandler TaskHandler = new FileTaskHandler(SourceFolder, SourceFileItem);
                 bool bStartThread = false;
                 switch (enFileTask)
                 {
-                    case IChFileTaskHandler.EnumFileTask.copy: bStartThread = true; TaskHandler.SetFileTask_COPY(StrDestPath); break;
-                    case IChFileTaskHandler.EnumFileTask.move: bStartThread = true; TaskHandler.SetFileTask_COPY(StrDestPath, true); break;
-                    case IChFileTaskHandler.EnumFileTask.rename: bStartThread = true; TaskHandler.SetFileTask_RENAME(StrDestPath); break;
+                    case FileTaskHandler.EnumFileTask.copy: bStartThread = true; TaskHandler.SetFileTask_COPY(StrDestPath); break;
+                    case FileTaskHandler.EnumFileTask.move: bStartThread = true; TaskHandler.SetFileTask_COPY(StrDestPath, true); break;
+                    case FileTaskHandler.EnumFileTask.rename: bStartThread = true; TaskHandler.SetFileTask_RENAME(StrDestPath); break;
                 }
                 if (bStartThread)
                 {
@@ -194,7 +194,7 @@ namespace VelroZa
             }
         };
 
-        IChFileTaskHandler m_FileTaskHandler;
+        FileTaskHandler m_FileTaskHandler;
 
         public ZenteTroData_LocalFolder()
             : base()
@@ -627,11 +627,11 @@ namespace VelroZa
                 {
                     if (bMove)
                     {
-                        DoFileTaskFromThread(IChFileTaskHandler.EnumFileTask.move, SourceFileItem, StrAbsPath_Dest);
+                        DoFileTaskFromThread(FileTaskHandler.EnumFileTask.move, SourceFileItem, StrAbsPath_Dest);
                     }
                     else
                     {
-                        DoFileTaskFromThread(IChFileTaskHandler.EnumFileTask.copy, SourceFileItem, StrAbsPath_Dest);
+                        DoFileTaskFromThread(FileTaskHandler.EnumFileTask.copy, SourceFileItem, StrAbsPath_Dest);
                     }
                     return;
                 }
@@ -677,7 +677,7 @@ namespace VelroZa
                         if (string.Compare(StrNewName, SourceFileItem.Name, StringComparison.OrdinalIgnoreCase) != 0
                             && !IsolatedStorageFile.GetUserStoreForApplication().FileExists(Path.Combine(StrSrcAbsPath, StrNewName)))
                         {
-                            DoFileTaskFromThread(IChFileTaskHandler.EnumFileTask.rename, SourceFileItem, StrNewName);
+                            DoFileTaskFromThread(FileTaskHandler.EnumFileTask.rename, SourceFileItem, StrNewName);
                             return;
                         }
                         StrErrorMsg = @"文件名已存在，不能重复。                     ";
@@ -696,9 +696,9 @@ namespace VelroZa
             NotifyFileTaskCompleted(bSuccess, SourceFileItem, StrErrorMsg);
         }
 
-        bool DoFileTaskFromThread(IChFileTaskHandler.EnumFileTask enFileTask, ZenteTroDataItem_FILE SourceFileItem, string StrDestPath)
+        bool DoFileTaskFromThread(FileTaskHandler.EnumFileTask enFileTask, ZenteTroDataItem_FILE SourceFileItem, string StrDestPath)
         {
-            m_FileTaskHandler = IChFileTaskHandler.Start(enFileTask, this, SourceFileItem, StrDestPath);
+            m_FileTaskHandler = FileTaskHandler.Start(enFileTask, this, SourceFileItem, StrDestPath);
             if (m_FileTaskHandler == null)
             {
                 return false;
