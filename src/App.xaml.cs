@@ -320,24 +320,24 @@ namespace VelroZa
             {
                 using (IsolatedStorageFile myStore = IsolatedStorageFile.GetUserStoreForApplication())
                {
-                    if (myStore.FileExists("LocalFolderStates.dat") == true)
+                    if (myStore.FileExists(DefaultValues.StateFileName_LocalFolder) == true)
 			        {
-                        myStore.DeleteFile("LocalFolderStates.dat");
+                        myStore.DeleteFile(DefaultValues.StateFileName_LocalFolder);
 			        }
 
-                    if (myStore.FileExists("RemoteFolderStates.dat") == true)
+                    if (myStore.FileExists(DefaultValues.StateFileName_RemoteFolder) == true)
 			        {
-                        myStore.DeleteFile("RemoteFolderStates.dat");
+                        myStore.DeleteFile(DefaultValues.StateFileName_RemoteFolder);
 			        }
 
-                    if (myStore.FileExists("FileViewerStates.dat") == true)
+                    if (myStore.FileExists(DefaultValues.StateFileName_FileViewer) == true)
 			        {
-                        myStore.DeleteFile("FileViewerStates.dat");
+                        myStore.DeleteFile(DefaultValues.StateFileName_FileViewer);
                     }
 
-                   if (myStore.FileExists("FileTransferStates.dat") == true)
+                   if (myStore.FileExists(DefaultValues.StateFileName_FileTransfer) == true)
 			        {
-                        myStore.DeleteFile("FileTransferStates.dat");
+                        myStore.DeleteFile(DefaultValues.StateFileName_FileTransfer);
                     }
                 }
             }
@@ -365,13 +365,13 @@ namespace VelroZa
 
                         if (m_FOLDER_local != null)
                         {
-                            writer = new BinaryWriter(new IsolatedStorageFileStream("LocalFolderStates.dat", System.IO.FileMode.Create, myStore));
+                            writer = new BinaryWriter(new IsolatedStorageFileStream(DefaultValues.StateFileName_LocalFolder, System.IO.FileMode.Create, myStore));
                             m_FOLDER_local.SaveStates(writer);   
                             writer.Close();    
                         }
                         else
                         {
-                            myStore.DeleteFile("LocalFolderStates.dat");
+                            myStore.DeleteFile(DefaultValues.StateFileName_LocalFolder);
                         }
                     }
                     catch
@@ -386,13 +386,13 @@ namespace VelroZa
 
                         if (m_FOLDER_remote != null)
                         {
-                            writer = new BinaryWriter(new IsolatedStorageFileStream("RemoteFolderStates.dat", System.IO.FileMode.Create, myStore));
+                            writer = new BinaryWriter(new IsolatedStorageFileStream(DefaultValues.StateFileName_RemoteFolder, System.IO.FileMode.Create, myStore));
                             m_FOLDER_remote.SaveStates(writer);   
                             writer.Close();    
                         }
                         else
                         {
-                            myStore.DeleteFile("RemoteFolderStates.dat");
+                            myStore.DeleteFile(DefaultValues.StateFileName_RemoteFolder);
                         }
                     }
                     catch
@@ -420,12 +420,12 @@ namespace VelroZa
                     //---------------------------
                     try
                     {
-                        if (myStore.FileExists("LocalFolderStates.dat") == true)
+                        if (myStore.FileExists(DefaultValues.StateFileName_LocalFolder) == true)
                         {
-                            BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream("LocalFolderStates.dat", System.IO.FileMode.Open, myStore));
+                            BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream(DefaultValues.StateFileName_LocalFolder, System.IO.FileMode.Open, myStore));
                             LocalFolder.LoadStates(reader);
                             reader.Close();
-                            myStore.DeleteFile("LocalFolderStates.dat");
+                            myStore.DeleteFile(DefaultValues.StateFileName_LocalFolder);
                         }
                     }
                     catch
@@ -436,12 +436,12 @@ namespace VelroZa
                     //---------------------------
                     try
                     {
-                        if (myStore.FileExists("RemoteFolderStates.dat") == true)
+                        if (myStore.FileExists(DefaultValues.StateFileName_RemoteFolder) == true)
                         {
-                            BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream("RemoteFolderStates.dat", System.IO.FileMode.Open, myStore));
+                            BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream(DefaultValues.StateFileName_RemoteFolder, System.IO.FileMode.Open, myStore));
                             RemoteFolder.LoadStates(reader);
                             reader.Close();
-                            myStore.DeleteFile("RemoteFolderStates.dat");
+                            myStore.DeleteFile(DefaultValues.StateFileName_RemoteFolder);
                         }
                     }
                     catch

@@ -92,7 +92,7 @@ namespace VelroZa
             {
                 using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    BinaryReader reader = new BinaryReader(FileSys.OpenFile(@"AppOptions.dat", FileMode.Open));
+                    BinaryReader reader = new BinaryReader(FileSys.OpenFile(DefaultValues.FileName_AppOptions, FileMode.Open));
                     SET_OptRunUnderLockedScreen(reader.ReadBoolean());
                     reader.Close();
                 }
@@ -109,7 +109,7 @@ namespace VelroZa
             {
                 using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    BinaryWriter writer = new BinaryWriter(FileSys.OpenFile(@"AppOptions.dat", FileMode.Create));
+                    BinaryWriter writer = new BinaryWriter(FileSys.OpenFile(DefaultValues.FileName_AppOptions, FileMode.Create));
                     writer.Write(ISSET_OptRunUnderLockedScreen());
 
                     writer.Close();

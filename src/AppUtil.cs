@@ -16,7 +16,7 @@ namespace VelroZa
         private const int WORKLOAD_DIV_MAXTIMESLICE = 1024;
 
         // 临时目录。
-        private const string _tmpFolder_ = "tmp";
+        private const string _tmpFolder_ = DefaultValues.TempRootPath;
 
         public static void CopyFile(string StrPath_SRC, string StrPath_DEST, IsolatedStorageFile FileSys)
         {   int byte_read;
@@ -178,14 +178,14 @@ namespace VelroZa
 
         // 文件大小显示转换。
         public static string GetFileSizeAsString(long iSize)
-        {   if (iSize >= 1024) {
-                if (iSize >= 1024 * 1024) {
-                    if (iSize >= 1024 * 1024 * 1024) {
-                        return string.Format("{0:n2} GB", (iSize / (1024d * 1024d * 1024d)));          // 保留小数点后2位。
+        {   if (iSize >= DefaultValues.SizeOfKB) {
+                if (iSize >= DefaultValues.SizeOfMB) {
+                    if (iSize >= DefaultValues.SizeOfGB) {
+                        return string.Format("{0:n2} GB", (iSize / DefaultValues.SizeOfGB));          // 保留小数点后2位。
                     }
-                    return string.Format("{0:n2} MB", (iSize / (1024d * 1024d)));
+                    return string.Format("{0:n2} MB", (iSize / DefaultValues.SizeOfMB));
                 }
-                return string.Format("{0:n2} KB", (iSize / 1024d));
+                return string.Format("{0:n2} KB", (iSize / DefaultValues.SizeOfKB));
             }
             return string.Format("{0} Bytes", iSize);
         }

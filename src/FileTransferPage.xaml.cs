@@ -98,7 +98,7 @@ namespace VelroZa
                     {
 
 
-                        BinaryWriter BwVariableProducts = new BinaryWriter(f.OpenFile("FileTransferStates.dat", FileMode.Create));
+                        BinaryWriter BwVariableProducts = new BinaryWriter(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Create));
 
                         BwVariableProducts.Write(m_bIsTempPathItem);
 
@@ -108,7 +108,7 @@ namespace VelroZa
                     }
                     else
                     {
-                        f.DeleteFile("FileTransferStates.dat");
+                        f.DeleteFile(DefaultValues.StateFileName_FileTransfer);
                     }
                 }
             }
@@ -121,9 +121,9 @@ namespace VelroZa
             {
                 using (IsolatedStorageFile f = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    if (f.FileExists("FileTransferStates.dat"))
+                    if (f.FileExists(DefaultValues.StateFileName_FileTransfer))
                     {
-                        BinaryReader BrVariableProducts = new BinaryReader(f.OpenFile("FileTransferStates.dat", FileMode.Open));
+                        BinaryReader BrVariableProducts = new BinaryReader(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Open));
 
                         m_bIsTempPathItem = BrVariableProducts.ReadBoolean();
 
@@ -134,7 +134,7 @@ namespace VelroZa
 
                         BrVariableProducts.Close();
 
-                        f.DeleteFile("FileTransferStates.dat");
+                        f.DeleteFile(DefaultValues.StateFileName_FileTransfer);
                     }
                 }
             }

@@ -58,7 +58,7 @@ namespace VelroZa
 
         private void FolderViewCtrl_Loaded(object sender, RoutedEventArgs e)
         {
-            PathInfoText_SUBFOLDERS.Text = String.Format("{0} ", '»') + "(子文件夹)      ";
+            PathInfoText_SUBFOLDERS.Text = String.Format("{0} ", DefaultValues.DisplayText_PathSeparatorChar) + DefaultValues.DisplayText_Subfolders;
             PathInfoText_SUBFOLDERS.UpdateLayout();
             m_dSubfolderCaptionCtrlWidth = PathInfoText_SUBFOLDERS.ActualWidth + PathInfoText_SUBFOLDERS.ActualHeight;
 
@@ -119,9 +119,9 @@ namespace VelroZa
             String[] PathElements = m_BindedFolderData.GetPathElements();
             if (PathElements != null && PathElements.Count() > 0)
             {
-                String StrSep = String.Format(" {0} ", '»');
+                String StrSep = String.Format(" {0} ", DefaultValues.DisplayText_PathSeparatorChar);
                 int iCount = PathElements.Count() - 1;
-                String StrText = "*首页  ";
+                String StrText = DefaultValues.DisplayText_RootPath;
                 for (int i=0; i<iCount; i++)
                 {
                     StrText = StrText + StrSep + PathElements[i];
@@ -133,7 +133,7 @@ namespace VelroZa
             else
             {
                 PathInfoText_PREV.Text = String.Empty;
-                PathInfoText_CURRENT.Text = "*首页  ";
+                PathInfoText_CURRENT.Text = DefaultValues.DisplayText_RootPath;
             }
 
             PathInfoText_SUBFOLDERS.Opacity = 1.0;
@@ -301,7 +301,7 @@ namespace VelroZa
 
         private double GetPathInfoBaseWidth()
         {
-            return PathCaptionPanel.ActualWidth - (PathInfoText_SUBFOLDERS.ActualWidth + 24);
+            return PathCaptionPanel.ActualWidth - (PathInfoText_SUBFOLDERS.ActualWidth + DefaultValues.SubfolderLeftCaptionMargin);
         }
 
         private void MoveContent_LEFT() //ShowSubfolders
@@ -580,8 +580,8 @@ namespace VelroZa
             if (m_BindedFolderData == null || ctrl == null) return;
 
             Point pos = e.GetPosition(ctrl);
-            String StrSep = String.Format(" {0} ", '»');
-            String StrALT = "*首页  " + StrSep;
+            String StrSep = String.Format(" {0} ", DefaultValues.DisplayText_PathSeparatorChar);
+            String StrALT = DefaultValues.DisplayText_RootPath + StrSep;
 
             String[] PathElements = m_BindedFolderData.GetPathElements();
             int iCount;
@@ -694,12 +694,12 @@ namespace VelroZa
             }
 
             String StrNewPathAbS = null; // default - share's root
-            String StrText = "*首页  ";
+            String StrText = DefaultValues.DisplayText_RootPath;
             if (PathElements != null)
             {
                 if ((iCount = PathElements.Count() - iCount) > 0)
                 {
-                    String StrSep = String.Format(" {0} ", '»');
+                    String StrSep = String.Format(" {0} ", DefaultValues.DisplayText_PathSeparatorChar);
                     for (int i = 0; i < iCount; i++)
                     {
                         StrText = StrText + StrSep + PathElements[i];

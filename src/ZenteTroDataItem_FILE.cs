@@ -68,11 +68,11 @@ public string FileInfo
 	{	int iPt=m_StrName.LastIndexOf('.');
 		if(iPt > 0)
 			if((++iPt)<m_StrName.Length)
-				StrFileInfo+=" • "+m_StrName.Substring(iPt).ToUpper();
+				StrFileInfo+=DefaultValues.DisplayText_ItemSeparator+m_StrName.Substring(iPt).ToUpper();
 	}
 	
 	if((((byte)m_enStateFlags)&((byte)EnumStateFlags.valid_last_write_time))!=0)
-			StrFileInfo+=" • "+m_LastWriteTime.ToString("g");
+			StrFileInfo+=DefaultValues.DisplayText_ItemSeparator+m_LastWriteTime.ToString("g");
 
 	return StrFileInfo;
 }}
@@ -189,7 +189,7 @@ public static int GetFileIndex_NEXT(bool bIsRemote, int iCurrentFileIndex, Viewe
 public static void SaveStates(int iFileIndex, bool bIsRemote, double dPlayPositionInMsec=-1, bool bPlayOnLoad=true)
 {	try
 	{	using(var isoStore=System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
-		{	var fout=new BinaryWriter(isoStore.OpenFile("FileViewerStates.dat",System.IO.FileMode.Create));
+		{	var fout=new BinaryWriter(isoStore.OpenFile(DefaultValues.StateFileName_FileViewer,System.IO.FileMode.Create));
 			fout.Write(iFileIndex);
 			fout.Write(bIsRemote);
 			fout.Write(dPlayPositionInMsec);
@@ -202,14 +202,14 @@ public static void SaveStates(int iFileIndex, bool bIsRemote, double dPlayPositi
 public static bool LoadStates(out int iFileIndex, out bool bIsRemote, out double dPlayPositionInMsec, out bool bPlayOnLoad)
 {	try
 	{	using(var isoStore=System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
-		if(isoStore.FileExists("FileViewerStates.dat"))
-		{	BinaryReader fin=new BinaryReader(isoStore.OpenFile("FileViewerStates.dat",System.IO.FileMode.Open));
+		if(isoStore.FileExists(DefaultValues.StateFileName_FileViewer))
+		{	BinaryReader fin=new BinaryReader(isoStore.OpenFile(DefaultValues.StateFileName_FileViewer,System.IO.FileMode.Open));
 			iFileIndex=fin.ReadInt32();
 			bIsRemote=fin.ReadBoolean();
 			dPlayPositionInMsec=fin.ReadDouble();
 			bPlayOnLoad=fin.ReadBoolean();
 			fin.Close();
-			isoStore.DeleteFile("FileViewerStates.dat");
+			isoStore.DeleteFile(DefaultValues.StateFileName_FileViewer);
 			return true;
 		}
 	}

@@ -264,9 +264,9 @@ namespace VelroZa
                 }
                 else
                 {
-                    if (m_iFileSize < 0) { StrState = m_enProgressState.ToString().ToUpper(); } else { StrState = m_enProgressState.ToString().ToUpper() + " • " + AppUtil.GetFileSizeAsString(m_iFileSize); }
+                    if (m_iFileSize < 0) { StrState = m_enProgressState.ToString().ToUpper(); } else { StrState = m_enProgressState.ToString().ToUpper() + DefaultValues.DisplayText_ItemSeparator + AppUtil.GetFileSizeAsString(m_iFileSize); }
                 }
-                if (!string.IsNullOrEmpty(m_StrFolderPath)) { StrState += " • " + m_StrFolderPath; }
+                if (!string.IsNullOrEmpty(m_StrFolderPath)) { StrState += DefaultValues.DisplayText_ItemSeparator + m_StrFolderPath; }
                 return StrState;
             }
         }

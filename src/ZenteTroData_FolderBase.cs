@@ -323,9 +323,9 @@ namespace VelroZa
         }
         // 获取路径的显示表达，以 » 分隔各级目录。
         public static string GetPathDisplayText(string StrSrcPath)
-        {   string StrText = "*首页  ";
+        {   string StrText = DefaultValues.DisplayText_RootPath;
             if (!string.IsNullOrEmpty(StrSrcPath))
-            {   string StrTokenSplitter = string.Format(" {0} ", '»');
+            {   string StrTokenSplitter = string.Format(" {0} ", DefaultValues.DisplayText_PathSeparatorChar);
                 string[] StrPathElemList = StrSrcPath.Split(Path.DirectorySeparatorChar);
                 if (StrPathElemList != null)
                 {   for (int i = 0; i < StrPathElemList.Count<string>(); ++i)

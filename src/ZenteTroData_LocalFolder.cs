@@ -165,7 +165,7 @@ namespace VelroZa
             }
             void DoFileRename(IsolatedStorageFile FileSys)
             {
-                string StrAbsPath_SRC = AppUtil.CombinePath(@"data", m_SourceFolder.m_StrPath);
+                string StrAbsPath_SRC = AppUtil.CombinePath(DefaultValues.DataRootPath, m_SourceFolder.m_StrPath);
                 InitProgress(m_StrDestPath, m_SourceFileItem.Size);
                 RawFileMove(Path.Combine(StrAbsPath_SRC, m_SourceFileItem.Name), Path.Combine(StrAbsPath_SRC, m_StrDestPath), FileSys);
                 m_UIPage.Dispatcher.BeginInvoke(delegate()
@@ -203,9 +203,9 @@ namespace VelroZa
             {
                 using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    if (!FileSys.DirectoryExists(@"data"))
+                    if (!FileSys.DirectoryExists(DefaultValues.DataRootPath))
                     {
-                        FileSys.CreateDirectory(@"data");
+                        FileSys.CreateDirectory(DefaultValues.DataRootPath);
                     }
                 }
             }
@@ -234,7 +234,7 @@ namespace VelroZa
 
         public string GetAbsLocalPath(string StrRelPath = null)
         {
-            return AppUtil.CombinePath(AppUtil.CombinePath(@"data", m_StrPath), StrRelPath);
+            return AppUtil.CombinePath(AppUtil.CombinePath(DefaultValues.DataRootPath, m_StrPath), StrRelPath);
         }
 
         public override void Refresh()
@@ -246,11 +246,11 @@ namespace VelroZa
             try
             {
                 string[] arrNames;
-                string StrPath = @"data";
+                string StrPath = DefaultValues.DataRootPath;
                 int iCount;
                 if (!string.IsNullOrEmpty(m_StrPath))
                 {
-                    StrPath = Path.Combine(@"data", m_StrPath);
+                    StrPath = Path.Combine(DefaultValues.DataRootPath, m_StrPath);
                 }
 
                 using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
@@ -329,7 +329,7 @@ namespace VelroZa
                 {
                     using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
                     {
-                        if (FileSys.DirectoryExists(Path.Combine(@"data", StrNewPath)))
+                        if (FileSys.DirectoryExists(Path.Combine(DefaultValues.DataRootPath, StrNewPath)))
                         {
                             m_StrPath = StrNewPath;
                             if (bRefresh)
@@ -365,11 +365,11 @@ namespace VelroZa
                     }
                     if (string.IsNullOrEmpty(StrPath))
                     {
-                        return FileSys.GetDirectoryNames(Path.Combine(@"data", @"*.*"));
+                        return FileSys.GetDirectoryNames(Path.Combine(DefaultValues.DataRootPath, @"*.*"));
                     }
                     else
                     {
-                        return FileSys.GetDirectoryNames(Path.Combine(Path.Combine(@"data", StrPath), @"*.*"));
+                        return FileSys.GetDirectoryNames(Path.Combine(Path.Combine(DefaultValues.DataRootPath, StrPath), @"*.*"));
                     }
                 }
             }
@@ -397,11 +397,11 @@ namespace VelroZa
                         int iDirSepIdx = m_StrPath.LastIndexOf(Path.DirectorySeparatorChar);
                         if (iDirSepIdx > 0)
                         {
-                            Names = FileSys.GetDirectoryNames(Path.Combine(Path.Combine(@"data", m_StrPath.Substring(0, iDirSepIdx)), @"*.*"));
+                            Names = FileSys.GetDirectoryNames(Path.Combine(Path.Combine(DefaultValues.DataRootPath, m_StrPath.Substring(0, iDirSepIdx)), @"*.*"));
                         }
                         else
                         {
-                            Names = FileSys.GetDirectoryNames(Path.Combine(@"data", @"*.*"));
+                            Names = FileSys.GetDirectoryNames(Path.Combine(DefaultValues.DataRootPath, @"*.*"));
                         }
                         if (Names != null)
                         {
@@ -442,11 +442,11 @@ namespace VelroZa
                     string Path;
                     if (string.IsNullOrEmpty(StrPath))
                     {
-                        Path = @"data";
+                        Path = DefaultValues.DataRootPath;
                     }
                     else
                     {
-                        Path = System.IO.Path.Combine(@"data", StrPath);
+                        Path = System.IO.Path.Combine(DefaultValues.DataRootPath, StrPath);
                     }
                     int iCount;
                     int idx;
@@ -516,7 +516,7 @@ namespace VelroZa
                 {
                     using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
                     {
-                        string StrAbsPath = Path.Combine(@"data", StrPath);
+                        string StrAbsPath = Path.Combine(DefaultValues.DataRootPath, StrPath);
                         if (!FileSys.DirectoryExists(StrAbsPath))
                         {
                             FileSys.CreateDirectory(StrAbsPath);
@@ -565,7 +565,7 @@ namespace VelroZa
 
             try
             {
-                string StrAbsPath = AppUtil.CombinePath(@"data", m_StrPath);
+                string StrAbsPath = AppUtil.CombinePath(DefaultValues.DataRootPath, m_StrPath);
                 using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     if (SourceFileItem == null)
@@ -621,8 +621,8 @@ namespace VelroZa
 
             try
             {
-                string StrAbsPath_Src = AppUtil.CombinePath(@"data", m_StrPath);
-                string StrAbsPath_Dest = AppUtil.CombinePath(@"data", StrDestPath);
+                string StrAbsPath_Src = AppUtil.CombinePath(DefaultValues.DataRootPath, m_StrPath);
+                string StrAbsPath_Dest = AppUtil.CombinePath(DefaultValues.DataRootPath, StrDestPath);
                 if (CheckSrcDestPath(StrAbsPath_Src, StrAbsPath_Dest, out StrErrorMsg))
                 {
                     if (bMove)
@@ -665,7 +665,7 @@ namespace VelroZa
             bool bSuccess = false;
             try
             {
-                string StrSrcAbsPath = AppUtil.CombinePath(@"data", m_StrPath);
+                string StrSrcAbsPath = AppUtil.CombinePath(DefaultValues.DataRootPath, m_StrPath);
                 if (SourceFileItem != null && !string.IsNullOrEmpty(StrNewName))
                 {
                     if (SourceFileItem.IsFolder)

@@ -37,7 +37,7 @@ namespace VelroZa
         private const string _CONST_XmlObtatroResponse = "ObtatroResponse";
 
         private string m_StrAddr;
-        private int m_iPortNumber = 3888;
+        private int m_iPortNumber = DefaultValues.RemoteDefPortNumber;
         private WebClient m_HTTP_RequestHandler = new WebClient();
 
         private ZenteTroDataItem_FILE m_FileTaskSourceItem;
@@ -243,7 +243,7 @@ namespace VelroZa
             if (!string.IsNullOrEmpty(StrAddrInfo))
             {
                 m_StrAddr = StrAddrInfo;
-                m_iPortNumber = 3888;
+                m_iPortNumber = DefaultValues.RemoteDefPortNumber;
                 m_StrPath = null;
                 m_bIsLoaded = false;
 
@@ -252,7 +252,7 @@ namespace VelroZa
                 {
 		            if(!int.TryParse(StrAddrInfo.Substring(iPos+1), out m_iPortNumber) || m_iPortNumber <= 0)
 		            {
-			            m_iPortNumber = 3888;
+			            m_iPortNumber = DefaultValues.RemoteDefPortNumber;
 		            }
                     m_StrAddr = StrAddrInfo.Substring(0, iPos);
                 }
@@ -271,7 +271,7 @@ namespace VelroZa
             {
                 if (SA_RecentConnList == null || SA_RecentConnList.Count() == 0)
                 {
-                    AppUtil.SaveTextToFile("RecentConnections.dat", StrNew, STORAGE);
+                    AppUtil.SaveTextToFile(DefaultValues.FileName_RecentConnections, StrNew, STORAGE);
                     return;
                 }
 
@@ -284,13 +284,13 @@ namespace VelroZa
                     {
                         StrData += "\r" + SA_RecentConnList[i];
                         iCountNew++;
-                        if (iCountNew == 5)
+                        if (iCountNew == DefaultValues.MaxRecentConnectionCount)
                         {
                             break;
                         }
                     }
                 }
-                AppUtil.SaveTextToFile("RecentConnections.dat", StrData, STORAGE);
+                AppUtil.SaveTextToFile(DefaultValues.FileName_RecentConnections, StrData, STORAGE);
             }
         }
 
@@ -299,7 +299,7 @@ namespace VelroZa
             string StrLines;
             using (IsolatedStorageFile STORAGE = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (AppUtil.LoadTextFromFile("RecentConnections.dat", out StrLines, STORAGE))
+                if (AppUtil.LoadTextFromFile(DefaultValues.FileName_RecentConnections, out StrLines, STORAGE))
                 {
                     return StrLines.Split('\r');
                 }

@@ -359,10 +359,10 @@ namespace VelroZa
 
         private void PanImage(double dTranslateX, double dTranslateY)
         {
-            var minX = 48.0 - ImageViewer_DisplayWidth();
-            var maxX = LayoutRoot.ActualWidth - 48.0;
-            var minY = 48.0 - ImageViewer_DisplayHeight();
-            var maxY = LayoutRoot.ActualHeight - 48.0;
+            var minX = _CONST_PaneImageMarginX - ImageViewer_DisplayWidth();
+            var maxX = LayoutRoot.ActualWidth - _CONST_PaneImageMarginX;
+            var minY = _CONST_PaneImageMarginY - ImageViewer_DisplayHeight();
+            var maxY = LayoutRoot.ActualHeight - _CONST_PaneImageMarginY;
 
             if (Storyboard_PanImage.GetCurrentState() == ClockState.Active)
             {

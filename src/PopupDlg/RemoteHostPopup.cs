@@ -55,7 +55,7 @@ public class RemoteHostPopup : PopupDialogBase
 	private void InputTextBox_KeyDown(object sender, KeyEventArgs e)	{	if(e.Key==Key.Enter)	AppUtil.GetCurrentAppPage().Focus();	}
 
 private void UpdateInputFields(string StrConnectionInfo)
-{	int iPortNumber=3888;
+{	int iPortNumber=DefaultValues.RemoteDefPortNumber;
 	string PortNumberString=iPortNumber.ToString();
 	if(!string.IsNullOrEmpty(StrConnectionInfo))
 	{	int iDummy=StrConnectionInfo.LastIndexOf(':');
@@ -63,7 +63,7 @@ private void UpdateInputFields(string StrConnectionInfo)
 		{	PortNumberString=StrConnectionInfo.Substring(iDummy+1);
 			StrConnectionInfo=StrConnectionInfo.Substring(0,iDummy);
 			if(string.IsNullOrEmpty(PortNumberString) || !int.TryParse(PortNumberString,out iDummy))
-				PortNumberString=3888.ToString();
+				PortNumberString=DefaultValues.RemoteDefPortNumber.ToString();
 	}	}
 	
 	TextBox NetworkAddrTextBox=FindName("NetworkAddrTextBox") as TextBox;
@@ -82,7 +82,7 @@ protected override string GetUserInput()
 	{	string PortNumberString=(FindName("PortNumberTextBox") as TextBox).Text.Trim();
 		int iPortNumber;
 		if(!string.IsNullOrEmpty(PortNumberString) && int.TryParse(PortNumberString,out iPortNumber) &&
-			iPortNumber!=3888)
+			iPortNumber!=DefaultValues.RemoteDefPortNumber)
 		{	StrConnectionInfo+=":"+PortNumberString;
 	}	}
 	return StrConnectionInfo;
