@@ -13,14 +13,14 @@ namespace VelroZa
     public static class AppUtil
     {
         // 复制文件时每次读写的块大小。
-        private const int WORKLOAD_DIV_MAXTIMESLICE = 1024;
+        private const int COPY_BLOCK_SIZE = 1024;
 
         // 临时目录。
         private const string _tmpFolder_ = DefaultValues.TempRootPath;
 
         public static void CopyFile(string StrPath_SRC, string StrPath_DEST, IsolatedStorageFile FileSys)
         {   int byte_read;
-            byte[] buffer = new byte[WORKLOAD_DIV_MAXTIMESLICE];
+            byte[] buffer = new byte[COPY_BLOCK_SIZE];
             IsolatedStorageFileStream FileStream_SRC = FileSys.OpenFile(StrPath_SRC, FileMode.Open);
             IsolatedStorageFileStream FileStream_DEST = FileSys.OpenFile(StrPath_DEST, FileMode.Create);
             while ((byte_read = FileStream_SRC.Read(buffer, 0, buffer.Length)) > 0)
@@ -171,8 +171,8 @@ namespace VelroZa
         {   IApplicationBar theAppbar = GetCurrentAppBar();
             if (theAppbar == null) {return;}
             theAppbar.IsMenuEnabled = bEnable;
-            foreach (ApplicationBarIconButton aptData in theAppbar.Buttons) {
-                aptData.IsEnabled = bEnable;
+            foreach (ApplicationBarIconButton theButton in theAppbar.Buttons) {
+                theButton.IsEnabled = bEnable;
             }
         }
 

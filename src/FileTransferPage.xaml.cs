@@ -98,13 +98,13 @@ namespace VelroZa
                     {
 
 
-                        BinaryWriter BwVariableProducts = new BinaryWriter(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Create));
+                        BinaryWriter writer = new BinaryWriter(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Create));
 
-                        BwVariableProducts.Write(m_bIsTempPathItem);
+                        writer.Write(m_bIsTempPathItem);
 
-                        m_FileTransferQueue.SaveStates(BwVariableProducts);
+                        m_FileTransferQueue.SaveStates(writer);
 
-                        BwVariableProducts.Close();
+                        writer.Close();
                     }
                     else
                     {
@@ -123,16 +123,16 @@ namespace VelroZa
                 {
                     if (f.FileExists(DefaultValues.StateFileName_FileTransfer))
                     {
-                        BinaryReader BrVariableProducts = new BinaryReader(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Open));
+                        BinaryReader reader = new BinaryReader(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Open));
 
-                        m_bIsTempPathItem = BrVariableProducts.ReadBoolean();
+                        m_bIsTempPathItem = reader.ReadBoolean();
 
-                        m_FileTransferQueue = ZenteTroData_FileTransferQueue.CreateFromSavedStates(BrVariableProducts);
+                        m_FileTransferQueue = ZenteTroData_FileTransferQueue.CreateFromSavedStates(reader);
 
                         DataContext = m_FileTransferQueue;    // 设置数据绑定
                         
 
-                        BrVariableProducts.Close();
+                        reader.Close();
 
                         f.DeleteFile(DefaultValues.StateFileName_FileTransfer);
                     }

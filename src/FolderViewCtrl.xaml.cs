@@ -350,7 +350,7 @@ namespace VelroZa
             {
                 Duration = new Duration(TimeSpan.FromMilliseconds(dDuration)),
                 From = Convert.ToDouble(TargetObj.GetValue(TargetProp)),
-                To = Convert.ToDouble(dToValue),
+                To = dToValue,
                 FillBehavior = FillBehavior.HoldEnd,
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
@@ -500,10 +500,10 @@ namespace VelroZa
                 }
             }
 
-            ZenteTroDataItem_FILE ADI = lbi.Content as ZenteTroDataItem_FILE;
-            if (m_BindedFolderData == null || !m_BindedFolderData.GotoSubfolder(ADI.Name, false)) return;
+            ZenteTroDataItem_FILE SubfolderItem = lbi.Content as ZenteTroDataItem_FILE;
+            if (m_BindedFolderData == null || !m_BindedFolderData.GotoSubfolder(SubfolderItem.Name, false)) return;
 
-            ADI.IsSelected = true;
+            SubfolderItem.IsSelected = true;
             lbi.UpdateLayout();
 
             ShowProgressBar(true);
@@ -693,7 +693,7 @@ namespace VelroZa
                 m_STB_MoveContent = null;
             }
 
-            String StrNewPathAbS = null; // default - share's root
+            String StrNewPath = null; // default - share's root
             String StrText = DefaultValues.DisplayText_RootPath;
             if (PathElements != null)
             {
@@ -704,8 +704,8 @@ namespace VelroZa
                     {
                         StrText = StrText + StrSep + PathElements[i];
                         // update next relative-path
-                        StrNewPathAbS = (StrNewPathAbS == null) ?
-                            PathElements[i] : Path.Combine(StrNewPathAbS, PathElements[i]);
+                        StrNewPath = (StrNewPath == null) ?
+                            PathElements[i] : Path.Combine(StrNewPath, PathElements[i]);
                     }
                 }
             }
@@ -718,7 +718,7 @@ namespace VelroZa
             };
             ctrl.UpdateLayout();
 
-            m_BindedFolderData.SetPath(StrNewPathAbS);
+            m_BindedFolderData.SetPath(StrNewPath);
             m_bIsSubfolderView = false;
             m_bDelayRefreshContent = true;
 

@@ -280,7 +280,7 @@ namespace VelroZa
                 {
                     case 0: // [Copy]
                     case 1: // [Move]
-                        if (DoCopyOrMove(iMenuIndex == 0 ? false : true, ItemData))
+                        if (DoCopyOrMove(iMenuIndex != 0, ItemData))
                             return;
                         break;
                     case 2: // [Rename]

@@ -48,15 +48,15 @@ public EnumStateFlags StateFlags
 public void SetLastWriteTime(DateTimeOffset LastWriteTime)	{	m_LastWriteTime=LastWriteTime;	}
 
 public bool IsSelected
-{get{return (((byte)m_enStateFlags)&((byte)EnumStateFlags.selected))!=0 ? true : false;}
- set{if(value)	m_enStateFlags=(EnumStateFlags)(((byte)m_enStateFlags)|((byte)EnumStateFlags.selected));
-	 else		m_enStateFlags=(EnumStateFlags)(((byte)m_enStateFlags)&(0xfe));
+{get{return (m_enStateFlags&EnumStateFlags.selected)!=0;}
+ set{if(value)	m_enStateFlags|=EnumStateFlags.selected;
+	 else		m_enStateFlags&=~EnumStateFlags.selected;
 	 NotifyPropertyChanged("IsSelected");}}
 
 public bool IsFolder
-{get{return (((byte)m_enStateFlags)&((byte)EnumStateFlags.folder))!=0 ? true : false;}
- set{if(value)	m_enStateFlags=(EnumStateFlags)(((byte)m_enStateFlags)|((byte)EnumStateFlags.folder));
-	 else		m_enStateFlags=(EnumStateFlags)(((byte)m_enStateFlags)&(0x7f));}}
+{get{return (m_enStateFlags&EnumStateFlags.folder)!=0;}
+ set{if(value)	m_enStateFlags|=EnumStateFlags.folder;
+	 else		m_enStateFlags&=~EnumStateFlags.folder;}}
 
 public string FileInfo
 {get{
@@ -71,7 +71,7 @@ public string FileInfo
 				StrFileInfo+=DefaultValues.DisplayText_ItemSeparator+m_StrName.Substring(iPt).ToUpper();
 	}
 	
-	if((((byte)m_enStateFlags)&((byte)EnumStateFlags.valid_last_write_time))!=0)
+	if((m_enStateFlags&EnumStateFlags.valid_last_write_time)!=0)
 			StrFileInfo+=DefaultValues.DisplayText_ItemSeparator+m_LastWriteTime.ToString("g");
 
 	return StrFileInfo;

@@ -282,7 +282,7 @@ namespace VelroZa
 
         public double FileTransferProgress
         {
-            get { if (m_iFileSize > 0) { return (((double)m_iTransferredSize) * 100.0d / m_iFileSize); } return 0.0d; }
+            get { if (m_iFileSize > 0) { return (m_iTransferredSize * 100.0d / m_iFileSize); } return 0.0d; }
         }
 
         public EnumProgressState ProgressState

@@ -173,7 +173,7 @@ namespace VelroZa
         void ImageViewer_ImageOpened(object sender = null, RoutedEventArgs e = null)
         {
             InitImageSizeAndPosition();
-            ImageViewer.Visibility = System.Windows.Visibility.Visible; ;
+            ImageViewer.Visibility = System.Windows.Visibility.Visible;
             ShowProgressBar(false);
         }
 
@@ -228,7 +228,7 @@ namespace VelroZa
 
             if (ImageViewer.Source != null)
             {
-                result = (double)((BitmapImage)ImageViewer.Source).PixelWidth * RenderTransform_ImageViewer.ScaleX;
+                result = ((BitmapImage)ImageViewer.Source).PixelWidth * RenderTransform_ImageViewer.ScaleX;
             }
 
             return result;
@@ -240,7 +240,7 @@ namespace VelroZa
 
             if (ImageViewer.Source != null)
             {
-                result = (double)((BitmapImage)ImageViewer.Source).PixelHeight * RenderTransform_ImageViewer.ScaleY;
+                result = ((BitmapImage)ImageViewer.Source).PixelHeight * RenderTransform_ImageViewer.ScaleY;
             }
 
             return result;
@@ -254,7 +254,7 @@ namespace VelroZa
             }
 
             double scale = 1.0;
-            var imgsize = new Point((double)((BitmapImage)ImageViewer.Source).PixelWidth, (double)((BitmapImage)ImageViewer.Source).PixelHeight);
+            var imgsize = new Point(((BitmapImage)ImageViewer.Source).PixelWidth, ((BitmapImage)ImageViewer.Source).PixelHeight);
 
             if (imgsize.X <= 0.0 || imgsize.Y <= 0.0)
             {

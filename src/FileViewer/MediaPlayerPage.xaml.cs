@@ -240,7 +240,7 @@ namespace VelroZa
                 return;
 
             SetProgress(MediaPlayer.CurrentState == MediaElementState.Playing ? FormatTimeSpan(MediaPlayer.Position) : MediaPlayer.CurrentState.ToString().ToUpper(),
-                (MediaPlayer.NaturalDuration.HasTimeSpan ? MediaPlayer.Position.TotalMilliseconds / (double)MediaPlayer.NaturalDuration.TimeSpan.TotalMilliseconds : 0));
+                (MediaPlayer.NaturalDuration.HasTimeSpan ? MediaPlayer.Position.TotalMilliseconds / MediaPlayer.NaturalDuration.TimeSpan.TotalMilliseconds : 0));
         }
 
         void SetProgress(string StrStateInfo, double dProgress = -1)
@@ -252,7 +252,7 @@ namespace VelroZa
             if (dProgress > 0)
             {
                 Grid_MediaControlPanel.UpdateLayout();
-                Border_CurrentPlayPosition.Width = dProgress * (double)Border_PlayPositionBase.ActualWidth;
+                Border_CurrentPlayPosition.Width = dProgress * Border_PlayPositionBase.ActualWidth;
             }
             else
                 Border_CurrentPlayPosition.Width = 0;
@@ -347,8 +347,8 @@ namespace VelroZa
                     DoubleAnimation myDoubleAnimation = new DoubleAnimation()
                     {
                         Duration = new Duration(TimeSpan.FromMilliseconds(300)),
-                        From = Convert.ToDouble(Grid_MediaControlPanel.ActualHeight),
-                        To = Convert.ToDouble(0),
+                        From = Grid_MediaControlPanel.ActualHeight,
+                        To = 0.0,
                         FillBehavior = FillBehavior.HoldEnd,
                         EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
                     };
@@ -367,8 +367,8 @@ namespace VelroZa
                     DoubleAnimation myDoubleAnimation = new DoubleAnimation()
                     {
                         Duration = new Duration(TimeSpan.FromMilliseconds(300)),
-                        From = Convert.ToDouble(0),
-                        To = Convert.ToDouble(Grid_MediaControlPanel.ActualHeight),
+                        From = 0.0,
+                        To = Grid_MediaControlPanel.ActualHeight,
                         FillBehavior = FillBehavior.HoldEnd,
                         EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
                     };
@@ -441,10 +441,10 @@ namespace VelroZa
 
         private void OnMediaPrevClick(object sender, RoutedEventArgs e)
         {
-            int LastIndex = FileViewer.GetFileIndex_PREV(m_bIsRemoteFile, m_iCurrentFileIndex, FileViewer.ViewerType.media);
-            if (LastIndex >= 0)
+            int PrevIndex = FileViewer.GetFileIndex_PREV(m_bIsRemoteFile, m_iCurrentFileIndex, FileViewer.ViewerType.media);
+            if (PrevIndex >= 0)
             {
-                m_iCurrentFileIndex = LastIndex;
+                m_iCurrentFileIndex = PrevIndex;
                 LoadCurrentMedia();
             }
             else
@@ -521,7 +521,7 @@ namespace VelroZa
                 Duration TotalDuration = MediaPlayer.NaturalDuration;
                 if (TotalDuration.HasTimeSpan)
                     if (CalcPlaySeekPosition(e.OriginalSource as UIElement, e.ManipulationOrigin, out m_PlaySeekPosition))
-                        SetProgress(FormatTimeSpan(m_PlaySeekPosition), m_PlaySeekPosition.TotalMilliseconds / (double)MediaPlayer.NaturalDuration.TimeSpan.TotalMilliseconds);
+                        SetProgress(FormatTimeSpan(m_PlaySeekPosition), m_PlaySeekPosition.TotalMilliseconds / MediaPlayer.NaturalDuration.TimeSpan.TotalMilliseconds);
             }
         }
 
