@@ -17,7 +17,7 @@ public class RemoteHostPopup : PopupDialogBase
 
 	string[] StrList=ZenteTroData_RemoteFolder.GetRecentConnectionList();
 	ListPickerBox RecentConnListPickerBox=FindName("RecentConnListPickerBox") as ListPickerBox;
-	RecentConnListPickerBox.OnSelected+=new ListPickerBox.SelectedEventEventHandler(RecentConnListPickerBox_OnSelected);
+	RecentConnListPickerBox.OnSelected+=new ListPickerBox.SelectedEventHandler(RecentConnListPickerBox_OnSelected);
 	RecentConnListPickerBox.Init(StrList);
 	if(StrList!=null && StrList.Count()>0)
 		UpdateInputFields(StrList[0]);

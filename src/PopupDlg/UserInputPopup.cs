@@ -36,9 +36,9 @@ public class ListPickerBox : ListPicker
 		public string Selected	{	get { return m_StrSelected; }	}
 	}
 
-	public delegate void SelectedEventEventHandler(object sender, SelectedEventArgs e);
+	public delegate void SelectedEventHandler(object sender, SelectedEventArgs e);
 
-	public event SelectedEventEventHandler OnSelected;
+	public event SelectedEventHandler OnSelected;
 
 public void Init(string[] StrItems)
 {	Items.Clear();
