@@ -88,9 +88,9 @@ namespace VelroZa
                 {
                     StrMsg = @"Operation failed.";
                 }
-                m_SourceFolder.m_FileTaskHandler = null;
                 m_UIPage.Dispatcher.BeginInvoke(delegate()
                 {
+                    m_SourceFolder.m_FileTaskHandler = null;
                     m_SourceFolder.UpdateFileSysInfo();
                     m_SourceFolder.NotifyFileTaskCompleted(bSuccess, m_SourceFileItem, StrMsg);
                     App.RunUnderLockedScreen(false);
