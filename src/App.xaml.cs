@@ -365,9 +365,11 @@ namespace VelroZa
 
                         if (m_FOLDER_local != null)
                         {
-                            writer = new BinaryWriter(new IsolatedStorageFileStream(DefaultValues.StateFileName_LocalFolder, System.IO.FileMode.Create, myStore));
-                            m_FOLDER_local.SaveStates(writer);   
-                            writer.Close();    
+                            using (writer = new BinaryWriter(new IsolatedStorageFileStream(DefaultValues.StateFileName_LocalFolder, System.IO.FileMode.Create, myStore)))
+                            {
+                                m_FOLDER_local.SaveStates(writer);
+                                writer.Close();
+                            }
                         }
                         else
                         {
@@ -386,9 +388,11 @@ namespace VelroZa
 
                         if (m_FOLDER_remote != null)
                         {
-                            writer = new BinaryWriter(new IsolatedStorageFileStream(DefaultValues.StateFileName_RemoteFolder, System.IO.FileMode.Create, myStore));
-                            m_FOLDER_remote.SaveStates(writer);   
-                            writer.Close();    
+                            using (writer = new BinaryWriter(new IsolatedStorageFileStream(DefaultValues.StateFileName_RemoteFolder, System.IO.FileMode.Create, myStore)))
+                            {
+                                m_FOLDER_remote.SaveStates(writer);
+                                writer.Close();
+                            }
                         }
                         else
                         {
@@ -422,9 +426,11 @@ namespace VelroZa
                     {
                         if (myStore.FileExists(DefaultValues.StateFileName_LocalFolder) == true)
                         {
-                            BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream(DefaultValues.StateFileName_LocalFolder, System.IO.FileMode.Open, myStore));
-                            LocalFolder.LoadStates(reader);
-                            reader.Close();
+                            using (BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream(DefaultValues.StateFileName_LocalFolder, System.IO.FileMode.Open, myStore)))
+                            {
+                                LocalFolder.LoadStates(reader);
+                                reader.Close();
+                            }
                             myStore.DeleteFile(DefaultValues.StateFileName_LocalFolder);
                         }
                     }
@@ -438,9 +444,11 @@ namespace VelroZa
                     {
                         if (myStore.FileExists(DefaultValues.StateFileName_RemoteFolder) == true)
                         {
-                            BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream(DefaultValues.StateFileName_RemoteFolder, System.IO.FileMode.Open, myStore));
-                            RemoteFolder.LoadStates(reader);
-                            reader.Close();
+                            using (BinaryReader reader = new BinaryReader(new IsolatedStorageFileStream(DefaultValues.StateFileName_RemoteFolder, System.IO.FileMode.Open, myStore)))
+                            {
+                                RemoteFolder.LoadStates(reader);
+                                reader.Close();
+                            }
                             myStore.DeleteFile(DefaultValues.StateFileName_RemoteFolder);
                         }
                     }

@@ -92,9 +92,11 @@ namespace VelroZa
             {
                 using (IsolatedStorageFile FileSys = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    BinaryReader reader = new BinaryReader(FileSys.OpenFile(DefaultValues.FileName_AppOptions, FileMode.Open));
-                    SET_OptRunUnderLockedScreen(reader.ReadBoolean());
-                    reader.Close();
+                    using (BinaryReader reader = new BinaryReader(FileSys.OpenFile(DefaultValues.FileName_AppOptions, FileMode.Open)))
+                    {
+                        SET_OptRunUnderLockedScreen(reader.ReadBoolean());
+                        reader.Close();
+                    }
                 }
             }
             catch
@@ -142,6 +144,7 @@ namespace VelroZa
         public void SET_OptRunUnderLockedScreen(bool bSet)
         {
             Set(EnumStateFlag.opt_run_under_locked_screen, bSet);
+            Set(EnumStateFlag.opt_loaded);
         }
     }
 }

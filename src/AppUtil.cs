@@ -21,13 +21,14 @@ namespace VelroZa
         public static void CopyFile(string StrPath_SRC, string StrPath_DEST, IsolatedStorageFile FileSys)
         {   int byte_read;
             byte[] buffer = new byte[COPY_BLOCK_SIZE];
-            IsolatedStorageFileStream FileStream_SRC = FileSys.OpenFile(StrPath_SRC, FileMode.Open);
-            IsolatedStorageFileStream FileStream_DEST = FileSys.OpenFile(StrPath_DEST, FileMode.Create);
-            while ((byte_read = FileStream_SRC.Read(buffer, 0, buffer.Length)) > 0)
-            {   FileStream_DEST.Write(buffer, 0, byte_read);
-    	    }
-            FileStream_SRC.Close();
-            FileStream_DEST.Close();
+            using (IsolatedStorageFileStream FileStream_SRC = FileSys.OpenFile(StrPath_SRC, FileMode.Open),
+                FileStream_DEST = FileSys.OpenFile(StrPath_DEST, FileMode.Create)) {
+                while ((byte_read = FileStream_SRC.Read(buffer, 0, buffer.Length)) > 0)
+                {   FileStream_DEST.Write(buffer, 0, byte_read);
+                }
+                FileStream_SRC.Close();
+                FileStream_DEST.Close();
+            }
         }
         public static void MoveFile(string StrPath_SRC, string StrPath_DEST, IsolatedStorageFile FileSys)
         {   CopyFile(StrPath_SRC, StrPath_DEST, FileSys);

@@ -123,16 +123,16 @@ namespace VelroZa
                 {
                     if (f.FileExists(DefaultValues.StateFileName_FileTransfer))
                     {
-                        BinaryReader reader = new BinaryReader(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Open));
+                        using (BinaryReader reader = new BinaryReader(f.OpenFile(DefaultValues.StateFileName_FileTransfer, FileMode.Open)))
+                        {
+                            m_bIsTempPathItem = reader.ReadBoolean();
 
-                        m_bIsTempPathItem = reader.ReadBoolean();
+                            m_FileTransferQueue = ZenteTroData_FileTransferQueue.CreateFromSavedStates(reader);
 
-                        m_FileTransferQueue = ZenteTroData_FileTransferQueue.CreateFromSavedStates(reader);
+                            DataContext = m_FileTransferQueue;    // 设置数据绑定
 
-                        DataContext = m_FileTransferQueue;    // 设置数据绑定
-                        
-
-                        reader.Close();
+                            reader.Close();
+                        }
 
                         f.DeleteFile(DefaultValues.StateFileName_FileTransfer);
                     }
@@ -969,6 +969,8 @@ namespace VelroZa
                 {
                     if (m_HTTP_response != null)
                     {
+                        //无论如何关闭HTTP回应
+                        m_HTTP_response.Close();
                         m_HTTP_response = null;
                     }
                 }

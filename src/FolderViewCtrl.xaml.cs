@@ -1057,11 +1057,12 @@ namespace VelroZa
         {
             int iIndex = m_BindedFolderData.PopMarkedFileIndex();
             if (iIndex < 0 || iIndex >= m_BindedFolderData.Files.Count) return;
+            FileListBox.UpdateLayout();
+            FileListBox.ScrollIntoView(m_BindedFolderData.Files[iIndex]);
+            FileListBox.UpdateLayout();
+
             ListBoxItem lbi = FileListBox.ItemContainerGenerator.ContainerFromIndex(iIndex) as ListBoxItem;
             if (lbi == null) return;
-
-            FileListBox.UpdateLayout();
-            FileListBox.ScrollIntoView(lbi.Content);
 
             DoubleAnimation ANI;
             if (m_STB_HighlightListItem == null)

@@ -565,6 +565,7 @@ namespace VelroZa
 			}
 			catch (Exception ex)
 			{
+				e.ChosenPhoto.Close();
 				if (!string.IsNullOrEmpty (ex.Message))
 					MessageBox.Show (ex.Message);
 			}

@@ -111,16 +111,18 @@ namespace VelroZa
             {
                 int iLength;
                 byte[] arrBuff = new byte[4096];
-                IsolatedStorageFileStream SrcStream = FileSys.OpenFile(StrPath_SRC, FileMode.Open),
-                    DestStream = FileSys.OpenFile(StrPath_DEST, FileMode.Create);
-                m_PROGRESS.TransferredSize = 0L;
-                while ((iLength = SrcStream.Read(arrBuff, 0, arrBuff.Length)) > 0)
+                using (IsolatedStorageFileStream SrcStream = FileSys.OpenFile(StrPath_SRC, FileMode.Open),
+                    DestStream = FileSys.OpenFile(StrPath_DEST, FileMode.Create))
                 {
-                    DestStream.Write(arrBuff, 0, iLength);
-                    m_PROGRESS.TransferredSize += iLength;
+                    m_PROGRESS.TransferredSize = 0L;
+                    while ((iLength = SrcStream.Read(arrBuff, 0, arrBuff.Length)) > 0)
+                    {
+                        DestStream.Write(arrBuff, 0, iLength);
+                        m_PROGRESS.TransferredSize += iLength;
+                    }
+                    SrcStream.Close();
+                    DestStream.Close();
                 }
-                SrcStream.Close();
-                DestStream.Close();
             }
             void RawFileMove(string StrPath_SRC, string StrPath_DEST, IsolatedStorageFile FileSys)
             {

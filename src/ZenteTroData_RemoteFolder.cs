@@ -137,7 +137,7 @@ namespace VelroZa
         {
             try
             {
-                using (XmlReader XML_src = XmlReader.Create(STREAM_HttpResponse))
+                using (XmlReader XML_src = XmlReader.Create(STREAM_HttpResponse, new XmlReaderSettings { CloseInput = true }))
                 {
                     return ParseXml_StatusMsg(XML_src);
                 }
@@ -328,7 +328,7 @@ namespace VelroZa
 				    try
 				    {
 					    m_bIsLoaded = true;
-					    using (XmlReader XML_src = XmlReader.Create(e.Result))
+					    using (XmlReader XML_src = XmlReader.Create(e.Result, new XmlReaderSettings { CloseInput = true }))
 					    {
 						    List<ZenteTroDataItem_FILE> LIST_files;
 						    List<ZenteTroDataItem_FILE> LIST_subfolders;
@@ -346,6 +346,7 @@ namespace VelroZa
 				    }
 				    catch
 				    {
+					    ShowErrorMessage(EnumServerError.Forbidden);	// not the micro server's listing
 				    }
 			    }
 			    else
@@ -525,7 +526,7 @@ namespace VelroZa
 			    {
 				    try
 				    {
-					    using (XmlReader XML_src = XmlReader.Create(e.Result))
+					    using (XmlReader XML_src = XmlReader.Create(e.Result, new XmlReaderSettings { CloseInput = true }))
 					    {
 						    List<ZenteTroDataItem_FILE> LIST_files;
 						    List<ZenteTroDataItem_FILE> LIST_subfolders;
@@ -713,6 +714,7 @@ namespace VelroZa
             }
             catch
             {
+                m_HTTP_RequestHandler.UploadStringCompleted -= OnHttpUploadStringCompleted;
 		        NotifyFileTaskCompleted(false, SourceFileItem, ShowErrorMessage(EnumServerError.HttpRequestFailed, false));
                 m_FileTaskSourceItem = null;
             }

@@ -156,7 +156,7 @@ namespace VelroZa
 
 			ScaleTransform scaleTransform	= theDlgPanel.FindName ("DlgPanel_ScaleTransform") as ScaleTransform;
 			Storyboard theStoryboard		= theDlgPanel.FindName ("DlgPanel_ANI") as Storyboard;
-			if (scaleTransform != null || theStoryboard != null)
+			if (scaleTransform != null && theStoryboard != null)
 			{
 				scaleTransform.CenterY	= fDlgPanelHalfHeight;
 				scaleTransform.CenterX	= theDlgPanel.ActualWidth / 2;

@@ -141,7 +141,10 @@ namespace VelroZa
         void OnCloseTimerTick(object sender, EventArgs e)
         {
             (sender as DispatcherTimer).Stop();
-            Hide();
+            if (m_OverlayPanel != null)     // not hidden yet by an earlier tap
+            {
+                Hide();
+            }
         }
 
         void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -185,8 +188,10 @@ namespace VelroZa
             }
 
             Uri uriXmlPath = new Uri(@"/VelroZa;component/PopupDlg/" + StrXaml + @".xaml", UriKind.Relative);
-            StreamReader readerXaml = new StreamReader(Application.GetResourceStream(uriXmlPath).Stream);
-            m_OverlayPanel = XamlReader.Load(readerXaml.ReadToEnd()) as Grid;
+            using (StreamReader readerXaml = new StreamReader(Application.GetResourceStream(uriXmlPath).Stream))
+            {
+                m_OverlayPanel = XamlReader.Load(readerXaml.ReadToEnd()) as Grid;
+            }
 
             if (m_OverlayPanel == null)
             {
